@@ -43,34 +43,7 @@ namespace PasscodeGen
             AutoScaleMode = AutoScaleMode.Font;
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
-            ApplyScreenAwareSizeAndPosition();
-        }
-
-        /// <summary>
-        /// The design size (700x800) is larger than the usable area of e.g. a 768px-tall laptop
-        /// screen, so clamp the form to fit its own monitor's working area and center it there.
-        /// </summary>
-        private void ApplyScreenAwareSizeAndPosition()
-        {
-            // The size is taken from the monitor under the mouse pointer, which is not necessarily
-            // the monitor the form ends up on.
-            Rectangle area = Screen.FromPoint(Cursor.Position).WorkingArea;
-            // For example, a 1366x728 working area gives 700x728, and MinimumSize is lowered from
-            // 650 tall to 728 only if needed, so Size is not forced back up.
-            int width = Math.Min(700, area.Width);
-            int height = Math.Min(800, area.Height);
-            // MinimumSize has to be lowered before Size is set, or Windows Forms would raise the
-            // new size back to the minimum.
-            if (width < MinimumSize.Width || height < MinimumSize.Height)
-            {
-                MinimumSize = new Size(Math.Min(MinimumSize.Width, width), Math.Min(MinimumSize.Height, height));
-            }
-            StartPosition = FormStartPosition.Manual;
-            Size = new Size(width, height);
-            // Centres the form in the working area. Max(0, …) keeps the offset from going negative
-            // when the form already fills that dimension.
-            Location = new Point(area.X + Math.Max(0, (area.Width - width) / 2),
-                                 area.Y + Math.Max(0, (area.Height - height) / 2));
+            ScreenLayoutHelper.ApplyScreenAwareSizeAndPosition(this);
         }
 
         private readonly WorkspaceFileManager fileManager = new WorkspaceFileManager();

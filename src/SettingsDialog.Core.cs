@@ -761,11 +761,11 @@ namespace PasscodeGen
             {
                 int type = metadata.Type;
                 string defaultInitialValue = metadata.InitialValue;
-                if (type == (int)ParameterValueType.Integer)
+                if (type == (int)PasscodeGen.Models.SettingsDataModel.Parameter.ParameterType.Integer)
                 {
                     AddIntegerControlToCell(rowIndex, 3, int.MinValue, int.MaxValue, parameterName);
                 }
-                else if (type == (int)ParameterValueType.FloatingPoint)
+                else if (type == (int)PasscodeGen.Models.SettingsDataModel.Parameter.ParameterType.FloatingPoint)
                 {
                     if (double.TryParse(defaultInitialValue, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out double fileValue))
                         AddNumericUpDownToCell(rowIndex, 3, -99999.99, 99999.99, parameterName, fileValue);

@@ -30,7 +30,7 @@ namespace PasscodeGen.Services
 
     internal class ParagraphBlock : GuideBlock
     {                       // plain paragraph, intro lead, or signature
-        public ParagraphStyle Style = ParagraphStyle.Normal;
+        public ParagraphStyle Style = ParagraphStyle.Body;
         public List<TextRun> Runs = new List<TextRun>();
     }
 
@@ -180,7 +180,7 @@ namespace PasscodeGen.Services
                     var para = new ParagraphBlock
                     {
                         Style = cls.IndexOf("sign", StringComparison.OrdinalIgnoreCase) >= 0
-                            ? ParagraphStyle.Signature : ParagraphStyle.Normal
+                            ? ParagraphStyle.Sign : ParagraphStyle.Body
                     };
                     para.Runs.AddRange(ParseRuns(inner));
                     // Paragraphs, list items and divs with no visible text produce no block, so

@@ -361,7 +361,7 @@ namespace PasscodeGen.Services
                         string val = string.IsNullOrWhiteSpace(p.NewValue) ? p.InitialValue : p.NewValue;
                         if (double.TryParse(val, out _))
                         {
-                            p.Type = (val.Contains(".") || val.Contains(",")) ? SettingsDataModel.Parameter.ParameterType.Decimal : SettingsDataModel.Parameter.ParameterType.Integer;
+                            p.Type = (val.Contains(".") || val.Contains(",")) ? SettingsDataModel.Parameter.ParameterType.FloatingPoint : SettingsDataModel.Parameter.ParameterType.Integer;
                         }
                         else
                         {

@@ -6,7 +6,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Svg;
-using PasscodeGen.Properties;
 
 namespace PasscodeGen.Controls.AntennaTuner
 {

@@ -1,6 +1,7 @@
 using PasscodeGen.Controls.AntennaTuner;
 using System;
 using System.Drawing;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace PasscodeGen.Forms.AntennaTuner
