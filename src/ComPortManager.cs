@@ -140,6 +140,7 @@ namespace PasscodeGen
                     // Open is the only step expected to throw; the status event fires only once it
                     // succeeds.
                     serialPort.Open();
+                    if (Type.GetType("Mono.Runtime") != null) StartMonoReceiveLoop(serialPort);
                     ConnectionStatusChanged?.Invoke(this, true);
                     return true;
                 }
@@ -645,6 +646,29 @@ namespace PasscodeGen
             {
                 ErrorOccurred?.Invoke(this, $"Receive error: {ex.Message}");
             }
+        }
+
+        /// <summary>
+        /// Mono never raises DataReceived, so the bytes waiting in BytesToRead are handed to the
+        /// same handler from a background loop until the port closes.
+        /// </summary>
+        private void StartMonoReceiveLoop(SerialPort port)
+        {
+            Task.Run(() =>
+            {
+                try
+                {
+                    while (port.IsOpen)
+                    {
+                        if (port.BytesToRead > 0) SerialPort_DataReceived(port, null);
+                        else Thread.Sleep(5);
+                    }
+                }
+                catch (Exception)
+                {
+                    // The port was closed while it was being polled.
+                }
+            });
         }
 
         /// <summary>
