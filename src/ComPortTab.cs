@@ -290,10 +290,10 @@ namespace PasscodeGen
             {
                 // The relative path resolves against the current directory. The application folder
                 // is used only when that file does not exist.
-                string settingsPath = @"configs\settings.txt";
+                string settingsPath = System.IO.Path.Combine("configs", "settings.txt");
                 if (!System.IO.File.Exists(settingsPath))
                 {
-                    string fallbackPath = System.IO.Path.Combine(Application.StartupPath, @"configs\settings.txt");
+                    string fallbackPath = System.IO.Path.Combine(Application.StartupPath, "configs", "settings.txt");
                     if (System.IO.File.Exists(fallbackPath))
                     {
                         settingsPath = fallbackPath;
@@ -365,10 +365,10 @@ namespace PasscodeGen
         {
             try
             {
-                string settingsPath = @"configs\settings.txt";
+                string settingsPath = System.IO.Path.Combine("configs", "settings.txt");
                 if (!System.IO.File.Exists(settingsPath))
                 {
-                    string fallbackPath = System.IO.Path.Combine(Application.StartupPath, @"configs\settings.txt");
+                    string fallbackPath = System.IO.Path.Combine(Application.StartupPath, "configs", "settings.txt");
                     if (System.IO.File.Exists(fallbackPath))
                     {
                         settingsPath = fallbackPath;

@@ -36,8 +36,8 @@ namespace PasscodeGen
         /// Relative path, so it resolves against the process working directory. The file is tab
         /// separated: No, Parameter, Description, Initial Value and optionally New Value.
         /// </summary>
-        private const string SETTINGS_FILE = "configs\\settings.txt";
-        private const string INSTALLED_OPTIONS_FILE = "configs\\installed_options.txt";
+        private static readonly string SETTINGS_FILE = Path.Combine("configs", "settings.txt");
+        private static readonly string INSTALLED_OPTIONS_FILE = Path.Combine("configs", "installed_options.txt");
         private readonly ComPortManager comPortManager;
         /// <summary>
         /// Completion source for an integer reply. ParseParameterResponse completes it and clears

@@ -14,8 +14,8 @@ namespace PasscodeGen.Models
         /// Relative path, so it resolves against the process working directory rather than the
         /// executable folder.
         /// </summary>
-        private const string SETTINGS_FILE = @"configs\settings.txt";
-        private const string INSTALLED_OPTIONS_FILE = @"configs\installed_options.txt";
+        private static readonly string SETTINGS_FILE = Path.Combine("configs", "settings.txt");
+        private static readonly string INSTALLED_OPTIONS_FILE = Path.Combine("configs", "installed_options.txt");
 
         // Default decimal descriptions for well-known settings
         private static readonly Dictionary<string, string> DefaultParamDescriptions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
