@@ -575,9 +575,10 @@ namespace PasscodeGen
         /// <summary>
         /// Writes the workspace into the connected radio's existing database record. It returns
         /// without writing when no radio is identified, when a file is open, or when the radio has
-        /// no record yet, so a first-time radio is only saved through Save As.
+        /// no record yet unless createIfMissing is set, so a first-time radio is only saved
+        /// through Save As.
         /// </summary>
-        private async Task SaveCurrentProfileToDbAsync()
+        private async Task SaveCurrentProfileToDbAsync(bool createIfMissing = false)
         {
             if (currentWorkspaceData is null || string.IsNullOrEmpty(currentUpSerialNumber)) return;
             // Never persist the in-memory settings into a radio's database record when the
@@ -587,7 +588,7 @@ namespace PasscodeGen
             try
             {
                 bool exists = await dbManager.TransceiverExistsAsync(currentUpSerialNumber);
-                if (!exists) return; // Only update profiles that already exist
+                if (!exists && !createIfMissing) return; // Only update profiles that already exist
 
                 // Ensure DeviceInfo has the correct UpSerialNumber and FirmwareVersion from the cached values
                 if (comPortTab is not null)
@@ -621,7 +622,7 @@ namespace PasscodeGen
 
         /// <summary>
         /// Push unsaved edits from any currently open child form (SettingsDialog,
-        /// MemoryCellsForm, BandSettingsForm) into the workspace BEFORE any path
+        /// MemoryCellsForm, BandSettingsForm, CWMemoryForm) into the workspace BEFORE any path
         /// that reads workspace state or replaces it. Without this, opening a new
         /// file or switching transceivers would silently drop the operator's
         /// pending values if the forms were still open.
@@ -638,6 +639,8 @@ namespace PasscodeGen
                     bandForm.SyncToWorkspace(currentWorkspaceData);
                 else if (form is PasscodeGen.Forms.MemoryCells.MemoryCellsForm memoryForm)
                     memoryForm.SyncToWorkspace(currentWorkspaceData);
+                else if (form is PasscodeGen.Forms.CWMemory.CWMemoryForm cwMemoryForm)
+                    cwMemoryForm.SyncToWorkspace(currentWorkspaceData);
             }
         }
 
@@ -707,12 +710,22 @@ namespace PasscodeGen
                         if (!saved) return;
                     }
                 }
+                // Opens either a backup file or a radio profile stored in the database; null
+                // profileUpSerial means a file.
+                string? profileUpSerial = null;
+                var profiles = await dbManager.SearchTransceiversAsync("");
+                using (var sourceDialog = new OpenSourceSelectionDialog(profiles, dbManager.SearchTransceiversAsync))
+                {
+                    if (sourceDialog.ShowDialog(this) != DialogResult.OK) return;
+                    if (sourceDialog.SelectedSource == OpenSourceSelection.Database)
+                        profileUpSerial = sourceDialog.SelectedUpSerialNumber;
+                }
                 using (OpenFileDialog openFileDialog = new OpenFileDialog())
                 {
                     openFileDialog.Filter = "Text files (*.txt)|*.txt|CSV files (*.csv)|*.csv|All files (*.*)|*.*";
                     openFileDialog.FilterIndex = 1;
 
-                    if (openFileDialog.ShowDialog(this) == DialogResult.OK)
+                    if (profileUpSerial != null || openFileDialog.ShowDialog(this) == DialogResult.OK)
                     {
                         // Stash any unsaved edits to the CURRENT transceiver before we replace
                         // currentWorkspaceData with the opened file — otherwise the next
@@ -728,7 +741,12 @@ namespace PasscodeGen
                         // Close open child dialogs first so they reload from the new workspace
                         // instead of keeping stale local copies that resubmit on OK.
                         CloseChildDialogs();
-                        var loadedData = await fileManager.LoadFromFileAsync(openFileDialog.FileName);
+                        var loadedData = new WorkspaceDataModel();
+                        if (profileUpSerial == null)
+                            loadedData = await fileManager.LoadFromFileAsync(openFileDialog.FileName);
+                        else if (!await dbManager.LoadTransceiverAsync(profileUpSerial, loadedData))
+                            return;
+                        bool isConnectedRadioProfile = profileUpSerial != null && IsSameSerialNumber(profileUpSerial, currentUpSerialNumber);
 
                         string? fileUpSerial = loadedData?.DeviceInfo?.UpSerialNumber;
                         // The check needs a live connection and a serial number on both sides. A
@@ -736,9 +754,11 @@ namespace PasscodeGen
                         // check. On a mismatch the port is disconnected but the file still loads.
                         if (comPortTab != null && comPortTab.IsConnected && !string.IsNullOrWhiteSpace(fileUpSerial) && !string.IsNullOrWhiteSpace(currentUpSerialNumber) && !IsSameSerialNumber(fileUpSerial, currentUpSerialNumber))
                         {
+                            // Disconnecting clears currentUpSerialNumber, so it is kept for the message.
+                            string? connectedUpSerial = currentUpSerialNumber;
                             comPortTab.DisconnectFromPort();
                             MessageBox.Show(
-                                "The connected radio's uP serial number (" + currentUpSerialNumber + ") does not match this file (" + fileUpSerial + ").\n\n" +
+                                "The connected radio's uP serial number (" + connectedUpSerial + ") does not match this file (" + fileUpSerial + ").\n\n" +
                                 "Disconnected so this file's settings can't be read from or written to the wrong radio. Reconnect the matching radio if you need to talk to hardware.",
                                 "Serial Number Mismatch",
                                 MessageBoxButtons.OK,
@@ -751,7 +771,10 @@ namespace PasscodeGen
                         currentWorkspaceData = loadedData!;
                         // File-view mode: don't let the next hardware connect overwrite the
                         // loaded data with whatever is in the DB for the connected transceiver.
-                        isFileViewMode = true;
+                        // The connected radio's own profile stays its database record.
+                        isFileViewMode = !isConnectedRadioProfile;
+                        if (profileUpSerial != null)
+                            fileManager.CurrentFilePath = dbManager.SettingsFilePath;
 
                         // Discard any pending in-memory edits the moment we load
                         // a different file — they were already saved above if the
@@ -761,7 +784,8 @@ namespace PasscodeGen
                         // Editors were closed above, so this mainly refreshes the device fields on
                         // the COM port tab.
                         UpdateOpenFormsAndDeviceInfo();
-                        MessageBox.Show("Settings loaded successfully from file.", "Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show(profileUpSerial == null ? "Settings loaded successfully from file." : "Settings loaded successfully from the database.",
+                            "Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                 }
             }
@@ -868,6 +892,8 @@ namespace PasscodeGen
                     {
                         await fileManager.SaveToFileAsync(currentWorkspaceData, saveFileDialog.FileName);
                         workspaceDirty = false;
+                        // This is where a first-time radio gets its database profile.
+                        await SaveCurrentProfileToDbAsync(createIfMissing: true);
                         MessageBox.Show("Settings saved successfully.", "Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return true;
                     }

@@ -41,8 +41,8 @@ namespace PasscodeGen
                 if (form1Parent?.comPortTab != null)
                 {
                     var type = form1Parent.comPortTab.GetType();
-                    var serialProp = type.GetProperty("SerialNumber");
-                    var versionProp = type.GetProperty("FirmwareVersion");
+                    var serialProp = type.GetProperty("CachedSerialNumber");
+                    var versionProp = type.GetProperty("CachedVersion");
                     if (serialProp != null && !string.IsNullOrEmpty(serialProp.GetValue(form1Parent.comPortTab)?.ToString()))
                         serial = serialProp.GetValue(form1Parent.comPortTab).ToString();
                     if (versionProp != null && !string.IsNullOrEmpty(versionProp.GetValue(form1Parent.comPortTab)?.ToString()))
@@ -424,7 +424,7 @@ namespace PasscodeGen
                             // (e.g. -7 -> 13) before it is compared with the displayed value.
                             if (parameterName == "PA-t" && value is int coeffVal)
                                 originalParameterValues[noVal] = coeffVal.ToString();
-                            else if (parameterName == "210V" && value is int voltVal && coeffTo210VMap.ContainsKey(voltVal))
+                            else if (parameterName == "210U" && value is int voltVal && coeffTo210VMap.ContainsKey(voltVal))
                                 originalParameterValues[noVal] = coeffTo210VMap[voltVal].ToString();
                             else
                                 originalParameterValues[noVal] = initialValStr;
@@ -475,7 +475,7 @@ namespace PasscodeGen
                                     }
                                 }
                             }
-                            else if (parameterName == "210V")
+                            else if (parameterName == "210U")
                             {
                                 if (value is int voltageValue && coeffTo210VMap.ContainsKey(voltageValue))
                                 {
@@ -565,7 +565,7 @@ namespace PasscodeGen
                         }
                         else if (menuNumber == "075" || menuNumber == "080")
                         {
-                            if (menuNumber == "080" && parameterName == "210V")
+                            if (menuNumber == "080" && parameterName == "210U")
                             {
                                 if (valueTo210VCoeffMap.TryGetValue(intVal, out int mappedCoeff))
                                     intVal = mappedCoeff;

@@ -499,9 +499,8 @@ namespace PasscodeGen
             {
                 if (int.TryParse(value, out int intVal))
                 {
-                    // Only the exact name "210V" is remapped here. The grid row is named "210U",
-                    // so that row skips this mapping.
-                    if (menuNumber == "080" && parameterName == "210V")
+                    // The 210U row's grid value is mapped to the radio value, e.g. 13 -> -7.
+                    if (menuNumber == "080" && parameterName == "210U")
                     {
                         if (valueTo210VCoeffMap.TryGetValue(intVal, out int mappedCoeff))
                             intVal = mappedCoeff;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using PasscodeGen.Models;
@@ -52,6 +53,26 @@ namespace PasscodeGen.Services
             target.CWMessages = loaded.CWMessages;
             SettingsFilePath = path;
             return true;
+        }
+
+        /// <summary>
+        /// The (uP serial number, serial number) pairs of the stored profiles in which either
+        /// number contains text, ignoring case; "" lists every profile.
+        /// </summary>
+        public async Task<List<(string UpSerialNumber, string SerialNumber)>> SearchTransceiversAsync(string text)
+        {
+            var found = new List<(string UpSerialNumber, string SerialNumber)>();
+            if (!Directory.Exists(ProfilesFolder)) return found;
+            foreach (string path in Directory.GetFiles(ProfilesFolder, "*.txt"))
+            {
+                var info = (await fileManager.LoadFromFileAsync(path)).DeviceInfo;
+                string upSerialNumber = info.UpSerialNumber ?? "";
+                string serialNumber = info.SerialNumber ?? "";
+                if (upSerialNumber.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    serialNumber.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+                    found.Add((upSerialNumber, serialNumber));
+            }
+            return found;
         }
 
         /// <summary>

@@ -234,6 +234,47 @@ namespace PasscodeGen.Controls.AntennaTuner
             return null;
         }
 
+        /// <summary>
+        /// Paints the scale cropped to CropViewBox and stretched over the control, then the cursor
+        /// needle with its bottom centre on the scale baseline at _currentSvgX.
+        /// </summary>
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            float sx = Width / CropViewBox.Width;
+            float sy = Height / CropViewBox.Height;
+            if (_scaleSvg != null)
+            {
+                // The scale never moves, so it is drawn once per size and kept.
+                if (_scaleCache == null && Width > 0 && Height > 0)
+                {
+                    _scaleCache = new Bitmap(Width, Height);
+                    using (Graphics g = Graphics.FromImage(_scaleCache))
+                    {
+                        g.SmoothingMode = SmoothingMode.AntiAlias;
+                        g.ScaleTransform(sx, sy);
+                        g.TranslateTransform(-CropViewBox.MinX, -CropViewBox.MinY);
+                        _scaleSvg.Draw(g);
+                    }
+                }
+                if (_scaleCache != null) e.Graphics.DrawImageUnscaled(_scaleCache, 0, 0);
+            }
+            if (_cursorSvg != null)
+            {
+                float k = TargetHeightUnits / CursorSvgNeedleHeight;
+                GraphicsState state = e.Graphics.Save();
+                e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+                // Read bottom to top: the needle's bottom centre goes to the origin, the needle is
+                // scaled to the target height, moved to its place on the scale, then to pixels.
+                e.Graphics.ScaleTransform(sx, sy);
+                e.Graphics.TranslateTransform(_currentSvgX - CropViewBox.MinX, ScaleBaselineY - CropViewBox.MinY);
+                e.Graphics.ScaleTransform(k, k);
+                e.Graphics.TranslateTransform(-CursorSvgCentreX, -CursorSvgBottomY);
+                _cursorSvg.Draw(e.Graphics);
+                e.Graphics.Restore(state);
+            }
+        }
+
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);

@@ -128,6 +128,7 @@ namespace PasscodeGen.Forms.AntennaTuner
             
             this.FormClosing += AntennaTunerForm_FormClosing;
             this.Load += AntennaTunerForm_Load;
+            this.LocationChanged += AntennaTunerForm_LocationChanged;
             
             // Timer to periodically read tuner parameter (every second)
             readTimer = new Timer();
@@ -523,7 +524,11 @@ namespace PasscodeGen.Forms.AntennaTuner
                         System.Threading.Tasks.Task.Run(() => comPortManager.SetMenuValue(32, 0));
 
                     if (originalPowerMenuValue.HasValue)
-                        System.Threading.Tasks.Task.Run(() => comPortManager.SetNumericMenuValue(1, originalPowerMenuValue.Value, 2));
+                    {
+                        // Taken now: the field is cleared below, before the task runs.
+                        int originalPower = originalPowerMenuValue.Value;
+                        System.Threading.Tasks.Task.Run(() => comPortManager.SetNumericMenuValue(1, originalPower, 2));
+                    }
                 }
                 catch
                 {

@@ -30,6 +30,7 @@ namespace PasscodeGen.Forms.BandSettings
         private Label subtitleLabel;
         private readonly ComPortManager comPortManager;
         private List<BandData> bandDataList = new List<BandData>(); // List of band data objects
+        private bool isEndingEdit;
         private bool isLoadingFromTransceiver = false; // Flag to prevent editing clearing during transceiver read
         private CancellationTokenSource cancellationTokenSource;
 
@@ -156,7 +157,11 @@ namespace PasscodeGen.Forms.BandSettings
                 });
             }
             
+            // Filling the grid is not an edit, so its cells must not raise SettingsChanged.
+            bool wasLoading = isLoadingFromTransceiver;
+            isLoadingFromTransceiver = true;
             PopulateGrid();
+            isLoadingFromTransceiver = wasLoading;
             
             // IMPORTANT: Update originalBandValues after loading from workspace so we compare correctly
             CaptureOriginalBandValues();
@@ -972,10 +977,13 @@ namespace PasscodeGen.Forms.BandSettings
                 return;
             }
             
-            // Finish editing cells before update
-            if (bandsGrid.IsCurrentCellInEditMode)
+            // Finish editing cells before update. Mono raises CellValueChanged, whose handler
+            // syncs back here, while EndEdit is still committing; ending it again would recurse.
+            if (bandsGrid.IsCurrentCellInEditMode && !isEndingEdit)
             {
+                isEndingEdit = true;
                 bandsGrid.EndEdit();
+                isEndingEdit = false;
             }
 
             // Ensure memory variables are synced from grid first
