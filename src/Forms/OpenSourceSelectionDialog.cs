@@ -112,9 +112,10 @@ namespace PasscodeGen.Forms
                 Text = "Load",
                 Location = new Point(210, 160),
                 Size = new Size(85, 30),
-                DialogResult = DialogResult.OK,
                 BackColor = Color.FromArgb(240, 240, 240)
             };
+            // BtnOk_Click sets DialogResult.OK itself once the choice is valid: Mono closes a
+            // modal form as soon as a button's DialogResult is applied, before Click runs.
             btnOk.Click += BtnOk_Click;
 
             // Cancel Button
@@ -190,13 +191,13 @@ namespace PasscodeGen.Forms
 
                     if (!matched)
                     {
-                        // Cancels the DialogResult.OK set on the button, so the dialog stays open
-                        // until the typed text matches a listed profile.
+                        // The dialog stays open until the typed text matches a listed profile.
                         this.DialogResult = DialogResult.None; // Prevent close, require valid selection
                         return;
                     }
                 }
             }
+            this.DialogResult = DialogResult.OK;
         }
 
         private class ProfileComboItem
