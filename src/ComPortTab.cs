@@ -772,6 +772,13 @@ namespace PasscodeGen
                 
                 if (comPortManager != null)
                 {
+                    // The handlers update this tab's controls, whose handles Mono has already
+                    // destroyed here; Invoke would throw out of Dispose and keep the program
+                    // running after its window closed.
+                    comPortManager.DataReceived -= ComPortManager_DataReceived;
+                    comPortManager.ErrorOccurred -= ComPortManager_ErrorOccurred;
+                    comPortManager.ConnectionStatusChanged -= ComPortManager_ConnectionStatusChanged;
+                    comPortManager.DataSent -= ComPortManager_DataSent;
                     comPortManager.Disconnect();
                     comPortManager.Dispose();
                 }

@@ -18,5 +18,17 @@ namespace PasscodeGen.Tests
                 Assert.Equal("MR0005000140740002100020;", await manager.ReadMemoryChannelAsync(5));
             }
         }
+
+        [Fact]
+        public void BothBandLimitsAreReadInOrder()
+        {
+            using (var radio = new SimulatedRadio())
+            using (var manager = radio.Connect())
+            {
+                Assert.True(manager.WriteBandLimit(3, true, "OFF"));
+                Assert.True(manager.WriteBandLimit(3, false, "5300"));
+                Assert.Equal(("5300", "OFF", true), manager.ReadBandLimits(3));
+            }
+        }
     }
 }

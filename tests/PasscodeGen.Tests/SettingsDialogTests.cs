@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using PasscodeGen.Controls.CustomControls;
+using PasscodeGen.Models;
+using Xunit;
+
+namespace PasscodeGen.Tests
+{
+    public class SettingsDialogTests
+    {
+        private static DataGridViewRow Row(SettingsDialog dialog, string parameter) =>
+            Ui.Field<DataGridView>(dialog, "settingsGrid").Rows.Cast<DataGridViewRow>()
+                .First(r => (string)r.Cells[1].Value == parameter);
+
+        [Fact]
+        public void Menu80IsReadAndWrittenThroughThe210URow()
+        {
+            Ui.Run(() =>
+            {
+                using (var radio = new SimulatedRadio())
+                using (var manager = radio.Connect())
+                using (var dialog = new SettingsDialog(manager, new WorkspaceDataModel()))
+                using (Ui.AnswerDialogs())
+                {
+                    manager.SendData("EX08000000-7;");
+                    dialog.Show();
+                    var control = (NumericUpDown)Row(dialog, "210U").Cells[3].Tag;
+
+                    Ui.Call(dialog, "BtnRead_Click", null, EventArgs.Empty);
+                    Assert.True(Ui.WaitFor(() => control.Value == 13 && !Ui.Field<bool>(dialog, "isReadingOperation"), 30000));
+
+                    control.Value = 14;
+                    Ui.Call(dialog, "BtnSendToRadio_Click", null, EventArgs.Empty);
+                    Assert.True(Ui.WaitFor(() => SimulatedRadio.ReadMenu(manager, 80) == "005"));
+                }
+            });
+        }
+
+        [Fact]
+        public void ContrastSliderClickIsSentToTheRadio()
+        {
+            Ui.Run(() =>
+            {
+                using (var radio = new SimulatedRadio())
+                using (var manager = radio.Connect())
+                using (var dialog = new SettingsDialog(manager, new WorkspaceDataModel()))
+                {
+                    dialog.Show();
+                    var row = Row(dialog, "Contrast");
+                    var slider = (SliderEditor)row.Cells[3].Tag;
+                    slider.Size = new System.Drawing.Size(200, 20);
+
+                    // A click four fifths along the bar, which ends before the number.
+                    int x = 4 + (200 - 36 - 8) * 4 / 5;
+                    Ui.Call(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, 10, 0));
+                    Assert.Equal("8", row.Cells[3].Value);
+                    Assert.True(Ui.WaitFor(() => SimulatedRadio.ReadMenu(manager, 4) == "08"));
+
+                    // Past the end of the bar the slider stays at its maximum.
+                    Ui.Call(slider, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 500, 10, 0));
+                    Assert.Equal(10, slider.Value);
+                }
+            });
+        }
+
+        [Fact]
+        public void DeviceRowsShowTheRadioConnectedWhileOpen()
+        {
+            Ui.Run(() =>
+            {
+                using (var radio = new SimulatedRadio("UPDEV42", "3.1.4"))
+                using (var form = new Form1())
+                {
+                    form.Show();
+                    var dialog = new SettingsDialog(form.comPortTab.ComPortManager, form.currentWorkspaceData);
+                    dialog.Show(form);
+                    radio.Connect(form.comPortTab.ComPortManager);
+
+                    Assert.True(Ui.WaitFor(() => (string)Row(dialog, "FW Version").Cells[3].Value == "3.1.4"));
+                    Assert.Equal("UPDEV42", Row(dialog, "uP Serial Number").Cells[3].Value);
+                    form.comPortTab.ComPortManager.Disconnect();
+                }
+            });
+        }
+
+        [Fact]
+        public void RowsComeFromTheSettingsFileInTheWorkingDirectory()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "settings-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "configs"));
+            File.WriteAllLines(Path.Combine(folder, "configs", "settings.txt"), new[]
+            {
+                "1\tSerial Number\t\t\t", "2\tuP Serial Number\t\t\t", "3\tFW Version\t\t\t",
+                "21\t210U\t210U voltage tripler calibration in menu 80\t13\t"
+            });
+            string previous = Directory.GetCurrentDirectory();
+            try
+            {
+                Directory.SetCurrentDirectory(folder);
+                Ui.Run(() =>
+                {
+                    using (var dialog = new SettingsDialog())
+                    {
+                        var names = Ui.Field<DataGridView>(dialog, "settingsGrid").Rows.Cast<DataGridViewRow>()
+                            .Select(r => (string)r.Cells[1].Value);
+                        Assert.Equal(new[] { "Serial Number", "uP Serial Number", "FW Version", "210U" }, names);
+                    }
+                });
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(previous);
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}
