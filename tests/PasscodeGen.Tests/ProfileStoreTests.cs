@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using PasscodeGen.Forms;
 using PasscodeGen.Forms.BandSettings;
@@ -80,10 +82,11 @@ namespace PasscodeGen.Tests
                     var workspace = form.currentWorkspaceData;
                     Ui.Call(form, "OnTransceiverIdentified", serialA, "2.0");
 
-                    Assert.True(Ui.WaitFor(() => workspace.DeviceInfo.FirmwareVersion == "2.0"));
+                    // File > Save then writes the profile back.
+                    Assert.True(Ui.WaitFor(() => Ui.Field<WorkspaceFileManager>(form, "fileManager").CurrentFilePath == store.SettingsFilePath));
                     Assert.Same(workspace, form.currentWorkspaceData);
                     Assert.Equal("1820", workspace.BandLimits[0].LowLimit);
-                    Assert.Equal(store.SettingsFilePath, Ui.Field<WorkspaceFileManager>(form, "fileManager").CurrentFilePath);
+                    Assert.Equal("2.0", workspace.DeviceInfo.FirmwareVersion);
                     // The new firmware version is written back into the profile.
                     Assert.True(Ui.WaitFor(() => File.ReadAllText(store.SettingsFilePath).Contains("FirmwareVersion\t2.0")));
                 }
@@ -93,22 +96,31 @@ namespace PasscodeGen.Tests
         [Fact]
         public void OnlySaveAsRecordsAFirstTimeRadio()
         {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
             Ui.Run(() =>
             {
                 using (var form = new Form1())
+                // Answers the Save As dialog as a user would: a file name, then Save.
+                using (Ui.AnswerDialogs(open =>
+                {
+                    if (open.Text != "Save As") return;
+                    open.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                    open.Controls.OfType<Button>().First(b => b.Text == "Save").PerformClick();
+                }))
                 {
                     form.Show();
                     Ui.Call(form, "OnTransceiverIdentified", serialA, "2.0");
                     Assert.True(Ui.WaitFor(() => form.currentWorkspaceData.DeviceInfo.UpSerialNumber == serialA));
 
-                    Ui.Await((System.Threading.Tasks.Task)Ui.Call(form, "SaveCurrentProfileToDbAsync", false));
+                    // Closing an editor saves only a profile that exists.
+                    Ui.Await((Task)Ui.Call(form, "SaveCurrentProfileToDbAsync", false));
                     Assert.False(Ui.Await(store.TransceiverExistsAsync(serialA)));
 
-                    // What Save As does after writing its file.
-                    Ui.Await((System.Threading.Tasks.Task)Ui.Call(form, "SaveCurrentProfileToDbAsync", true));
+                    Assert.True(Ui.Await((Task<bool>)Ui.Call(form, "SaveAsAsync")));
                     Assert.True(Ui.Await(store.TransceiverExistsAsync(serialA)));
                 }
             });
+            File.Delete(file);
         }
 
         [Fact]

@@ -25,7 +25,9 @@ namespace PasscodeGen.Tests
             string simulator = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RadioSimulator.exe");
             socat = Process.Start(new ProcessStartInfo("socat",
                 $"pty,raw,echo=0,link={Port} \"EXEC:mono {simulator} {upSerial} {firmware} 7\"")
-            { UseShellExecute = false });
+            { UseShellExecute = false, RedirectStandardError = true });
+            // The simulator's log of every command is read and dropped.
+            socat.BeginErrorReadLine();
             for (int i = 0; i < 100 && !File.Exists(Port); i++) Thread.Sleep(50);
             // The simulator's runtime needs a moment to start reading.
             Thread.Sleep(1500);
@@ -54,6 +56,8 @@ namespace PasscodeGen.Tests
         public void Dispose()
         {
             try { socat.Kill(); socat.WaitForExit(); } catch (InvalidOperationException) { }
+            // Killed, socat leaves its link behind.
+            File.Delete(Port);
         }
     }
 }

@@ -1,0 +1,107 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+using PasscodeGen.Controls.CustomControls;
+using PasscodeGen.Forms.BandSettings;
+using PasscodeGen.Forms.CWMemory;
+using PasscodeGen.Models;
+using PasscodeGen.Services;
+using Xunit;
+
+namespace PasscodeGen.Tests
+{
+    public class WorkspaceEditorsTests
+    {
+        private static WorkspaceDataModel Bands(string band1Low)
+        {
+            var data = new WorkspaceDataModel();
+            for (int band = 1; band <= 11; band++)
+                data.BandLimits.Add(new BandSettingsForm.BandData { BandNumber = band, LowLimit = band == 1 ? band1Low : "", HighLimit = "", CanBeOff = band != 6 });
+            return data;
+        }
+
+        [Fact]
+        public void ReloadingBandsIsNotAnEdit()
+        {
+            Ui.Run(() =>
+            {
+                using (var bands = new BandSettingsForm(null, Bands("1810")))
+                {
+                    int edits = 0;
+                    bands.SettingsChanged += () => edits++;
+                    bands.LoadFromWorkspace(Bands("1820"));
+                    Assert.Equal(0, edits);
+
+                    var synced = new WorkspaceDataModel();
+                    bands.SyncToWorkspace(synced);
+                    Assert.Equal("1820", synced.BandLimits[0].LowLimit);
+                }
+            });
+        }
+
+        [Fact]
+        public void SaveWritesTheCwMessagesOfAnOpenCwMemoryWindow()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                Ui.Run(() =>
+                {
+                    using (var form = new Form1())
+                    using (Ui.AnswerDialogs())
+                    {
+                        form.Show();
+                        for (int i = 1; i <= 4; i++)
+                            form.currentWorkspaceData.CWMessages.Add(new CWMemoryForm.CWMemoryData { Name = "CWM" + i });
+                        var cw = new CWMemoryForm(null, form.currentWorkspaceData);
+                        cw.Show(form);
+                        Ui.Field<DataGridView>(cw, "memoryGrid").Rows[1].Cells[1].Value = "CQ TEST";
+
+                        Ui.Field<WorkspaceFileManager>(form, "fileManager").CurrentFilePath = file;
+                        Ui.Call(form, "FileSave_Click", null, EventArgs.Empty);
+                        Assert.True(Ui.WaitFor(() => File.ReadAllText(file).Contains("CWM2\tCQ TEST")));
+                    }
+                });
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void ShortPortTabScrollsItsContent()
+        {
+            Ui.Run(() =>
+            {
+                using (var window = new Form { ClientSize = new Size(700, 300) })
+                {
+                    var tab = new ComPortTab { Dock = DockStyle.Fill };
+                    window.Controls.Add(tab);
+                    window.Show();
+
+                    var bar = Ui.Field<ModernVScrollBar>(tab, "vScrollBar");
+                    Assert.True(bar.Visible);
+                    bar.Value = 100;
+                    Assert.Equal(-100, Ui.Field<Panel>(tab, "scrollablePanel").Top);
+                }
+            });
+        }
+
+        [Fact]
+        public void FormTooLargeForTheScreenIsFittedAndCentred()
+        {
+            Ui.Run(() =>
+            {
+                using (var form = new Form { Size = new Size(5000, 4000), MinimumSize = new Size(4500, 3500) })
+                {
+                    Rectangle area = Screen.FromPoint(Cursor.Position).WorkingArea;
+                    ScreenLayoutHelper.ApplyScreenAwareSizeAndPosition(form);
+                    Assert.Equal(area.Size, form.Size);
+                    Assert.Equal(area.Location, form.Location);
+                }
+            });
+        }
+    }
+}
