@@ -22,7 +22,6 @@ namespace PasscodeGen.Tests
                 using (var radio = new SimulatedRadio())
                 using (var manager = radio.Connect())
                 using (var dialog = new SettingsDialog(manager, new WorkspaceDataModel()))
-                using (Ui.AnswerDialogs())
                 {
                     manager.SendData("EX08000000-7;");
                     dialog.Show();
@@ -34,6 +33,7 @@ namespace PasscodeGen.Tests
                     control.Value = 14;
                     Ui.Call(dialog, "BtnSendToRadio_Click", null, EventArgs.Empty);
                     Assert.True(Ui.WaitFor(() => SimulatedRadio.ReadMenu(manager, 80) == "005"));
+                    Assert.True(Ui.WaitFor(() => Ui.Field<Button>(dialog, "btnSendToRadio").Enabled));
                 }
             });
         }

@@ -41,8 +41,13 @@ namespace PasscodeGen.Tests
                 {
                     try
                     {
-                        if (!(SynchronizationContext.Current is WindowsFormsSynchronizationContext))
+                        if (answering == null)
+                        {
                             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                            answering = new System.Windows.Forms.Timer { Interval = 100 };
+                            answering.Tick += Answer;
+                            answering.Start();
+                        }
                         body();
                     }
                     catch (Exception e) { error = e; }
@@ -78,23 +83,30 @@ namespace PasscodeGen.Tests
             task.GetAwaiter().GetResult();
         }
 
-        /// <summary>
-        /// While the returned timer runs, every message box is answered with Yes (or closed, for a
-        /// box with OK alone), and each other open form is handed to other.
-        /// </summary>
-        public static System.Windows.Forms.Timer AnswerDialogs(Action<Form> other = null)
+        // Answers every message box with Yes (or closes one with OK alone) for the whole run, so
+        // that no box a test leaves behind can wait for a user; other forms go to otherDialogs.
+        private static System.Windows.Forms.Timer answering;
+        private static Action<Form> otherDialogs;
+
+        private static void Answer(object sender, EventArgs e)
         {
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (s, e) =>
+            foreach (Form open in new System.Collections.ArrayList(Application.OpenForms))
             {
-                foreach (Form open in new System.Collections.ArrayList(Application.OpenForms))
-                {
-                    if (open.GetType().Name.Contains("MessageBox")) open.DialogResult = DialogResult.Yes;
-                    else other?.Invoke(open);
-                }
-            };
-            timer.Start();
-            return timer;
+                if (open.GetType().Name.Contains("MessageBox")) open.DialogResult = DialogResult.Yes;
+                else otherDialogs?.Invoke(open);
+            }
+        }
+
+        /// <summary>Hands each open form to other, as a user would answer it, until disposed.</summary>
+        public static IDisposable AnswerDialogs(Action<Form> other)
+        {
+            otherDialogs = other;
+            return new Answering();
+        }
+
+        private sealed class Answering : IDisposable
+        {
+            public void Dispose() => otherDialogs = null;
         }
 
         public static T Field<T>(object target, string name) =>

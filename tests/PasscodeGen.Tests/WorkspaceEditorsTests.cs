@@ -49,7 +49,6 @@ namespace PasscodeGen.Tests
                 Ui.Run(() =>
                 {
                     using (var form = new Form1())
-                    using (Ui.AnswerDialogs())
                     {
                         form.Show();
                         for (int i = 1; i <= 4; i++)

@@ -84,7 +84,9 @@ namespace PasscodeGen.Controls.AntennaTuner
                 // Resetting to -1 makes the first tick report an index even if the needle has not
                 // changed position yet.
                 _lastReportedValue = -1;
-                if (_animTimer != null && !_animTimer.Enabled)
+                // A reading the tuner asked for can still arrive after it closed; a disposed meter
+                // does not animate, as its ticks would call back into the closed form.
+                if (_animTimer != null && !_animTimer.Enabled && !IsDisposed)
                     _animTimer.Start();
             }
         }
