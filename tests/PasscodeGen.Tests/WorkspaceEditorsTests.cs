@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using PasscodeGen.Controls.CustomControls;
 using PasscodeGen.Forms.BandSettings;
@@ -17,7 +18,7 @@ namespace PasscodeGen.Tests
         {
             var data = new WorkspaceDataModel();
             for (int band = 1; band <= 11; band++)
-                data.BandLimits.Add(new BandSettingsForm.BandData { BandNumber = band, LowLimit = band == 1 ? band1Low : "", HighLimit = "", CanBeOff = band != 6 });
+                data.BandLimits.Add(new BandSettingsForm.BandData { BandNumber = band, LowLimit = band == 1 ? band1Low : "", HighLimit = band == 1 ? "2000" : "", CanBeOff = band != 6 });
             return data;
         }
 
@@ -36,6 +37,38 @@ namespace PasscodeGen.Tests
                     var synced = new WorkspaceDataModel();
                     bands.SyncToWorkspace(synced);
                     Assert.Equal("1820", synced.BandLimits[0].LowLimit);
+                }
+            });
+        }
+
+        /// <summary>Types a value into a grid cell and commits it, as a user does.</summary>
+        private static void Type(DataGridView grid, int row, int column, string text)
+        {
+            grid.CurrentCell = grid.Rows[row].Cells[column];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = text;
+            grid.EndEdit();
+        }
+
+        [Fact]
+        public void CellsTypedInTheEditorsReachTheWorkspace()
+        {
+            Ui.Run(() =>
+            {
+                using (var form = new Form1())
+                {
+                    form.Show();
+                    form.currentWorkspaceData = Bands("1810");
+                    Ui.Call(form, "Bands_Click", null, EventArgs.Empty);
+                    Ui.Call(form, "ServiceSettingsMenuItem_Click", null, EventArgs.Empty);
+                    var open = Application.OpenForms.Cast<Form>().ToList();
+
+                    Type(Ui.Field<DataGridView>(open.OfType<BandSettingsForm>().Single(), "bandsGrid"), 0, 1, "1820");
+                    Type(Ui.Field<DataGridView>(open.OfType<SettingsDialog>().Single(), "settingsGrid"), 0, 3, "SN-77");
+
+                    Assert.Equal("1820", form.currentWorkspaceData.BandLimits[0].LowLimit);
+                    Assert.Equal("SN-77", form.currentWorkspaceData.DeviceInfo.SerialNumber);
+                    Assert.True(Ui.Field<bool>(form, "workspaceDirty"));
                 }
             });
         }
