@@ -56,6 +56,7 @@ namespace PasscodeGen
         /// and nothing is sent back to the radio.
         /// </summary>
         private bool suppressParameterCommands;
+        private bool isEndingEdit;
         /// <summary>
         /// True during BtnRead_Click. Grid edits then do not raise SettingsChanged, and
         /// UpdateParameterControl records the read values as the baseline.
@@ -381,9 +382,15 @@ namespace PasscodeGen
         public void SyncToWorkspace(WorkspaceDataModel workspaceData)
         {
             if (workspaceData == null) return;
-            // Commits a pending cell edit so the value being typed is included.
-            if (settingsGrid.IsCurrentCellInEditMode)
+            // Commits a pending cell edit so the value being typed is included. Mono raises
+            // CellValueChanged, whose handler syncs back here, while EndEdit is still committing;
+            // ending it again would recurse.
+            if (settingsGrid.IsCurrentCellInEditMode && !isEndingEdit)
+            {
+                isEndingEdit = true;
                 settingsGrid.EndEdit();
+                isEndingEdit = false;
+            }
             string opts = "";
             // The grey placeholder text is treated as empty, so it is never saved as an options
             // value.

@@ -74,13 +74,15 @@ namespace PasscodeGen.Tests
                 using (var form = new Form1())
                 {
                     form.Show();
-                    var dialog = new SettingsDialog(form.comPortTab.ComPortManager, form.currentWorkspaceData);
-                    dialog.Show(form);
-                    radio.Connect(form.comPortTab.ComPortManager);
+                    using (var dialog = new SettingsDialog(form.comPortTab.ComPortManager, form.currentWorkspaceData))
+                    {
+                        dialog.Show(form);
+                        radio.Connect(form.comPortTab.ComPortManager);
 
-                    Assert.True(Ui.WaitFor(() => (string)Row(dialog, "FW Version").Cells[3].Value == "3.1.4"));
-                    Assert.Equal("UPDEV42", Row(dialog, "uP Serial Number").Cells[3].Value);
-                    form.comPortTab.ComPortManager.Disconnect();
+                        Assert.True(Ui.WaitFor(() => (string)Row(dialog, "FW Version").Cells[3].Value == "3.1.4"));
+                        Assert.Equal("UPDEV42", Row(dialog, "uP Serial Number").Cells[3].Value);
+                        form.comPortTab.ComPortManager.Disconnect();
+                    }
                 }
             });
         }

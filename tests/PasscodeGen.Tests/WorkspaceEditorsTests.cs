@@ -61,7 +61,7 @@ namespace PasscodeGen.Tests
                     form.currentWorkspaceData = Bands("1810");
                     Ui.Call(form, "Bands_Click", null, EventArgs.Empty);
                     Ui.Call(form, "ServiceSettingsMenuItem_Click", null, EventArgs.Empty);
-                    var open = Application.OpenForms.Cast<Form>().ToList();
+                    var open = Application.OpenForms.Cast<Form>().Where(f => f.Owner == form).ToList();
 
                     Type(Ui.Field<DataGridView>(open.OfType<BandSettingsForm>().Single(), "bandsGrid"), 0, 1, "1820");
                     Type(Ui.Field<DataGridView>(open.OfType<SettingsDialog>().Single(), "settingsGrid"), 0, 3, "SN-77");
