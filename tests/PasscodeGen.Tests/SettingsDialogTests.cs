@@ -56,7 +56,12 @@ namespace PasscodeGen.Tests
                     int x = 4 + (200 - 36 - 8) * 4 / 5;
                     Ui.Call(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, 10, 0));
                     Assert.Equal("8", row.Cells[3].Value);
-                    Assert.True(Ui.WaitFor(() => SimulatedRadio.ReadMenu(manager, 4) == "08"));
+                    // The dialog sends it from its queue; only then is the radio asked back, since
+                    // the dialog shows every reply it sees.
+                    var pending = Ui.Field<System.Collections.Concurrent.ConcurrentDictionary<string, int>>(dialog, "_pendingValues");
+                    Assert.True(Ui.WaitFor(() => pending.IsEmpty));
+                    Ui.WaitFor(() => false, 200);
+                    Assert.Equal("08", SimulatedRadio.ReadMenu(manager, 4));
 
                     // Past the end of the bar the slider stays at its maximum.
                     Ui.Call(slider, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 500, 10, 0));
