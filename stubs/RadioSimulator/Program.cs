@@ -2,7 +2,7 @@
 // radio, so this console program plays it. socat joins its standard input and output to a
 // pseudo-terminal that the program opens as a serial port. It keeps the radio's state (menus,
 // band limits, memory channels, CW memories, mode, ML/MG, the tuner's L/C/HiZ), answers each
-// query from that state and stores each set, as ../../../shared/radio-protocol.md describes.
+// query from that state and stores each set, in the reply forms the program's parsers accept.
 // Usage: RadioSimulator.exe <uP serial number> <firmware version> [match seed]
 using System;
 using System.Collections.Generic;
