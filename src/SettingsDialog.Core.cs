@@ -938,7 +938,9 @@ namespace PasscodeGen
                         {
                             if (val >= numericControl.Minimum && val <= numericControl.Maximum)
                             {
+                                isTypingInBox = true;
                                 settingsGrid.Rows[rowIndex].Cells[colIndex].Value = val.ToString("F2");
+                                isTypingInBox = false;
                             }
                         }
                     };
@@ -1057,7 +1059,9 @@ namespace PasscodeGen
                         {
                             if (val >= (int)numericControl.Minimum && val <= (int)numericControl.Maximum)
                             {
+                                isTypingInBox = true;
                                 settingsGrid.Rows[rowIndex].Cells[colIndex].Value = val.ToString();
+                                isTypingInBox = false;
                             }
                         }
                     };
@@ -1215,8 +1219,8 @@ namespace PasscodeGen
 
         /// <summary>
         /// Current value of a row: New Value when filled, else the hosted control, else the cell
-        /// text. Rows 21 and 22 return a whole number; other NumericUpDown values keep their
-        /// decimal text (e.g. "1.50").
+        /// text, which is also used while a number is typed into a box. Rows 21 and 22 return a
+        /// whole number; other NumericUpDown values keep their decimal text (e.g. "1.50").
         /// </summary>
         private string GetCurrentValueFromRow(DataGridViewRow row)
         {
@@ -1224,7 +1228,7 @@ namespace PasscodeGen
             if (!string.IsNullOrEmpty(directValue))
                 return directValue;
 
-            if (row.Cells[3].Tag is NumericUpDown nud)
+            if (row.Cells[3].Tag is NumericUpDown nud && !isTypingInBox)
             {
                 string rowNum = row.Cells["No"].Value?.ToString();
                 if (rowNum == "21" || rowNum == "22")

@@ -58,6 +58,11 @@ namespace PasscodeGen
         private bool suppressParameterCommands;
         private bool isEndingEdit;
         /// <summary>
+        /// True while a number typed into a box is written to its cell. Reading the box's Value
+        /// then would rewrite the text being typed, so the cell holds the current value.
+        /// </summary>
+        private bool isTypingInBox;
+        /// <summary>
         /// True during BtnRead_Click. Grid edits then do not raise SettingsChanged, and
         /// UpdateParameterControl records the read values as the baseline.
         /// </summary>

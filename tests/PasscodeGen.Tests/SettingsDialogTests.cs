@@ -38,6 +38,38 @@ namespace PasscodeGen.Tests
             });
         }
 
+        /// <summary>Types text key by key at the caret over what the box held, as a user does.</summary>
+        private static void TypeInto(DataGridViewRow row, string text)
+        {
+            var box = ((NumericUpDown)row.Cells[3].Tag).Controls.OfType<TextBox>().Single();
+            box.Focus();
+            box.SelectAll();
+            foreach (char key in text) box.SelectedText = key.ToString();
+        }
+
+        [Fact]
+        public void NumbersTypedIntoBoxesReachTheRadioAsTyped()
+        {
+            Ui.Run(() =>
+            {
+                using (var radio = new SimulatedRadio())
+                using (var manager = radio.Connect())
+                using (var dialog = new SettingsDialog(manager, new WorkspaceDataModel()))
+                {
+                    int edits = 0;
+                    dialog.SettingsChanged += () => edits++;
+                    dialog.Show();
+                    TypeInto(Row(dialog, "F1-SET"), "1.25");
+                    TypeInto(Row(dialog, "F1-b"), "2700");
+                    Assert.True(edits > 0);
+
+                    Ui.Call(dialog, "BtnSendToRadio_Click", null, EventArgs.Empty);
+                    Assert.True(Ui.WaitFor(() => SimulatedRadio.ReadMenu(manager, 24) == "2700"));
+                    Assert.Equal("0125", SimulatedRadio.ReadMenu(manager, 23));
+                }
+            });
+        }
+
         [Fact]
         public void ContrastSliderClickIsSentToTheRadio()
         {
