@@ -890,10 +890,11 @@ namespace PasscodeGen
                 {
                     try
                     {
+                        // This is where a first-time radio gets its database profile. It goes
+                        // first, as it fills in the radio's firmware version that the file carries.
+                        await SaveCurrentProfileToDbAsync(createIfMissing: true);
                         await fileManager.SaveToFileAsync(currentWorkspaceData, saveFileDialog.FileName);
                         workspaceDirty = false;
-                        // This is where a first-time radio gets its database profile.
-                        await SaveCurrentProfileToDbAsync(createIfMissing: true);
                         MessageBox.Show("Settings saved successfully.", "Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return true;
                     }

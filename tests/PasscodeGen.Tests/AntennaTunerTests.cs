@@ -9,8 +9,11 @@ namespace PasscodeGen.Tests
 {
     public class AntennaTunerTests
     {
-        /// <summary>Runs body with a tuner window open on the simulated radio.</summary>
-        private static void WithTuner(Action<AntennaTunerForm, ComPortManager> body)
+        /// <summary>
+        /// Runs body with a tuner window open on the simulated radio, whose tuner setting is
+        /// tunerSetting when given.
+        /// </summary>
+        private static void WithTuner(Action<AntennaTunerForm, ComPortManager> body, int? tunerSetting = null)
         {
             Ui.Run(() =>
             {
@@ -18,6 +21,7 @@ namespace PasscodeGen.Tests
                 using (var manager = radio.Connect())
                 using (var tuner = new AntennaTunerForm(manager))
                 {
+                    if (tunerSetting != null) manager.SetNumericMenuValue(83, tunerSetting.Value, 5);
                     tuner.Show();
                     body(tuner, manager);
                     // Closed as a user closes it, then what the radio still sent is let through.
@@ -82,14 +86,21 @@ namespace PasscodeGen.Tests
             });
         }
 
+        // The simulator, started with seed 7, matches the antenna at this setting.
+        private static readonly int matchL, matchC;
+
+        static AntennaTunerTests()
+        {
+            var seed = new Random(7);
+            matchL = seed.Next(128);
+            matchC = seed.Next(256);
+        }
+
         [Fact]
         public void SwrOfTheRadioMovesTheMeter()
         {
             WithTuner((tuner, manager) =>
             {
-                // The simulator, started with seed 7, matches the antenna at this setting.
-                var seed = new Random(7);
-                int matchL = seed.Next(128), matchC = seed.Next(256);
                 manager.SetNumericMenuValue(83, matchC << 8 | matchL, 5);
 
                 var meter = Ui.Field<SwrMeterControl>(tuner, "swrMeter");
@@ -99,6 +110,17 @@ namespace PasscodeGen.Tests
                     meter.DrawToBitmap(picture, new Rectangle(Point.Empty, meter.Size));
                 Assert.NotNull(Ui.Field<Bitmap>(meter, "_scaleCache"));
             });
+        }
+
+        [Fact]
+        public void FirstReadingOfSegmentOneMovesTheLabel()
+        {
+            // Eight steps of L from the match is meter segment 1, SWR 1.1.
+            WithTuner((tuner, manager) =>
+            {
+                var meter = Ui.Field<SwrMeterControl>(tuner, "swrMeter");
+                Assert.True(Ui.WaitFor(() => meter.Value == 1 && Ui.Field<Label>(tuner, "tunerSwrLabel").Text == "SWR: 1.1"));
+            }, matchC << 8 | (matchL < 64 ? matchL + 8 : matchL - 8));
         }
     }
 }

@@ -93,6 +93,14 @@ namespace PasscodeGen.Tests
             });
         }
 
+        /// <summary>Answers the Save As dialog as a user would: a file name, then Save.</summary>
+        private static IDisposable AnswerSaveAs(string file) => Ui.AnswerDialogs(open =>
+        {
+            if (open.Text != "Save As") return;
+            open.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+            open.Controls.OfType<Button>().First(b => b.Text == "Save").PerformClick();
+        });
+
         [Fact]
         public void OnlySaveAsRecordsAFirstTimeRadio()
         {
@@ -100,13 +108,7 @@ namespace PasscodeGen.Tests
             Ui.Run(() =>
             {
                 using (var form = new Form1())
-                // Answers the Save As dialog as a user would: a file name, then Save.
-                using (Ui.AnswerDialogs(open =>
-                {
-                    if (open.Text != "Save As") return;
-                    open.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
-                    open.Controls.OfType<Button>().First(b => b.Text == "Save").PerformClick();
-                }))
+                using (AnswerSaveAs(file))
                 {
                     form.Show();
                     Ui.Call(form, "OnTransceiverIdentified", serialA, "2.0");
@@ -118,6 +120,29 @@ namespace PasscodeGen.Tests
 
                     Assert.True(Ui.Await((Task<bool>)Ui.Call(form, "SaveAsAsync")));
                     Assert.True(Ui.Await(store.TransceiverExistsAsync(serialA)));
+                }
+            });
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void SaveAsFileCarriesTheFirmwareOfAFirstTimeRadio()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
+            Ui.Run(() =>
+            {
+                using (var radio = new SimulatedRadio(serialA, "3.1.4"))
+                using (var form = new Form1())
+                using (AnswerSaveAs(file))
+                {
+                    form.Show();
+                    // The radio answers sn before fw, so it is identified before its version is known.
+                    radio.Connect(form.comPortTab.ComPortManager);
+                    Assert.True(Ui.WaitFor(() => form.comPortTab.CachedVersion == "3.1.4" && form.currentWorkspaceData.DeviceInfo.UpSerialNumber == serialA));
+
+                    Assert.True(Ui.Await((Task<bool>)Ui.Call(form, "SaveAsAsync")));
+                    Assert.Contains("FirmwareVersion\t3.1.4", File.ReadAllText(file));
+                    form.comPortTab.ComPortManager.Disconnect();
                 }
             });
             File.Delete(file);

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using PasscodeGen.Controls.CustomControls;
 using PasscodeGen.Forms.BandSettings;
 using PasscodeGen.Forms.CWMemory;
+using PasscodeGen.Forms.MemoryCells;
 using PasscodeGen.Models;
 using PasscodeGen.Services;
 using Xunit;
@@ -100,6 +101,70 @@ namespace PasscodeGen.Tests
             {
                 File.Delete(file);
             }
+        }
+
+        /// <summary>
+        /// Runs body with Memory Channels opened from the main window, once the simulated radio
+        /// connected to it is identified.
+        /// </summary>
+        private static void WithMemoryChannels(Action<Form1, MemoryCellsForm> body)
+        {
+            Ui.Run(() =>
+            {
+                using (var radio = new SimulatedRadio())
+                using (var form = new Form1())
+                {
+                    form.Show();
+                    radio.Connect(form.comPortTab.ComPortManager);
+                    Assert.True(Ui.WaitFor(() => form.currentWorkspaceData.DeviceInfo.UpSerialNumber == "UPTEST1"));
+                    Ui.Call(form, "MemoryCells_Click", null, EventArgs.Empty);
+                    body(form, Application.OpenForms.OfType<MemoryCellsForm>().Single(f => f.Owner == form));
+                    form.comPortTab.ComPortManager.Disconnect();
+                }
+            });
+        }
+
+        [Fact]
+        public void ChannelEditsStillGoOutAfterCwMemoryCloses()
+        {
+            WithMemoryChannels((form, memory) =>
+            {
+                Ui.Field<DataGridView>(memory, "memoryGrid").Rows[4].Cells["RxFrequency"].Value = "10.136.000";
+                // The edit reaches the workspace on a posted message.
+                Ui.WaitFor(() => false, 200);
+                Ui.Call(memory, "BtnCwMemory_Click", null, EventArgs.Empty);
+                Application.OpenForms.OfType<CWMemoryForm>().Single(f => f.Owner == memory).Close();
+
+                Ui.Call(memory, "BtnWrite_Click", null, EventArgs.Empty);
+                var manager = form.comPortTab.ComPortManager;
+                Assert.True(Ui.WaitFor(() => Ui.Await(manager.ReadMemoryChannelAsync(4)) == "MR0004000101360002000020;"));
+            });
+        }
+
+        [Fact]
+        public void CwMemoryShowsFourBlankRowsForAnEmptyWorkspace()
+        {
+            Ui.Run(() =>
+            {
+                using (var cw = new CWMemoryForm(null, new WorkspaceDataModel()))
+                {
+                    var rows = Ui.Field<DataGridView>(cw, "memoryGrid").Rows.Cast<DataGridViewRow>();
+                    Assert.Equal(new[] { "CWM1", "CWM2", "CWM3", "CWM4" }, rows.Select(r => (string)r.Cells[0].Value));
+                    Assert.All(rows, r => Assert.Equal("", r.Cells[1].Value));
+                }
+            });
+        }
+
+        [Fact]
+        public void CwMemoryOpenedFromMemoryChannelsWritesToTheTerminal()
+        {
+            WithMemoryChannels((form, memory) =>
+            {
+                Ui.Call(memory, "BtnCwMemory_Click", null, EventArgs.Empty);
+                Ui.Call(Application.OpenForms.OfType<CWMemoryForm>().Single(f => f.Owner == memory), "BtnWrite_Click", null, EventArgs.Empty);
+                var terminal = Ui.Field<RichTextBox>(form.comPortTab, "terminalTextBox");
+                Assert.True(Ui.WaitFor(() => terminal.Text.Contains("CW memories written (0 updated).")));
+            });
         }
 
         [Fact]

@@ -61,7 +61,8 @@ namespace PasscodeGen.Controls.AntennaTuner
         private const float AnimK = 14.5f;
 
         // ──── 状态 ────
-        private int _value = 1;
+        // Segment 0, where the needle and the tuner's label start.
+        private int _value = 0;
         private float _currentSvgX = 213.758f;
         private float _targetSvgX = 213.758f;
         private float _animStartX = 213.758f;

@@ -50,11 +50,15 @@ namespace PasscodeGen.Forms.CWMemory
             // Responsive: adapt to DPI / screen resolution / virtual resolution
             ScreenLayoutHelper.ApplyScreenAwareSizeAndPosition(this);
             
-            // An empty workspace list keeps the four blank messages. The snapshot then stays
-            // empty, which counts as "" for every channel.
+            // An empty workspace list keeps and shows the four blank messages. The snapshot then
+            // stays empty, which counts as "" for every channel.
             if (this.workspaceData != null && this.workspaceData.CWMessages != null && this.workspaceData.CWMessages.Count > 0)
             {
                 LoadFromWorkspace(this.workspaceData);
+            }
+            else
+            {
+                PopulateGrid();
             }
 
             if (comPortManager != null)
@@ -778,9 +782,13 @@ namespace PasscodeGen.Forms.CWMemory
             cancellationTokenSource?.Cancel();
             base.OnFormClosing(e);
         }
+        /// <summary>
+        /// Writes to the main window's terminal. The form is opened from Memory Channels, so the
+        /// main window is its owner's owner.
+        /// </summary>
         private void AppendToTerminalIfVisible(string text)
         {
-            if (Owner is PasscodeGen.Form1 form1 && form1.comPortTab != null && !form1.comPortTab.IsDisposed)
+            if ((Owner as PasscodeGen.Form1 ?? Owner?.Owner) is PasscodeGen.Form1 form1 && form1.comPortTab != null && !form1.comPortTab.IsDisposed)
                 form1.comPortTab.AppendToTerminalPublic(text);
         }
     }

@@ -180,7 +180,6 @@ namespace PasscodeGen.Forms.MemoryCells
             cwForm.FormClosed += (s, ev) =>
             {
                 if (this.IsDisposed) return;
-                LoadFromWorkspace(workspaceData);
                 PopulateGrid();
                 if (cwForm.HasUnsavedChanges())
                 {
