@@ -14,27 +14,34 @@ namespace PasscodeGen.Tests
             Ui.Field<DataGridView>(dialog, "settingsGrid").Rows.Cast<DataGridViewRow>()
                 .First(r => (string)r.Cells[1].Value == parameter);
 
-        [Fact]
-        public void Menu80IsReadAndWrittenThroughThe210URow()
+        /// <summary>Runs body with a dialog, not yet shown, on the simulated radio.</summary>
+        private static void WithDialog(Action<SettingsDialog, ComPortManager> body)
         {
             Ui.Run(() =>
             {
                 using (var radio = new SimulatedRadio())
                 using (var manager = radio.Connect())
                 using (var dialog = new SettingsDialog(manager, new WorkspaceDataModel()))
-                {
-                    manager.SendData("EX08000000-7;");
-                    dialog.Show();
-                    var control = (NumericUpDown)Row(dialog, "210U").Cells[3].Tag;
+                    body(dialog, manager);
+            });
+        }
 
-                    Ui.Call(dialog, "BtnRead_Click", null, EventArgs.Empty);
-                    Assert.True(Ui.WaitFor(() => control.Value == 13 && !Ui.Field<bool>(dialog, "isReadingOperation"), 30000));
+        [Fact]
+        public void Menu80IsReadAndWrittenThroughThe210URow()
+        {
+            WithDialog((dialog, manager) =>
+            {
+                manager.SendData("EX08000000-7;");
+                dialog.Show();
+                var control = (NumericUpDown)Row(dialog, "210U").Cells[3].Tag;
 
-                    control.Value = 14;
-                    Ui.Call(dialog, "BtnSendToRadio_Click", null, EventArgs.Empty);
-                    Assert.True(Ui.WaitFor(() => SimulatedRadio.ReadMenu(manager, 80) == "005"));
-                    Assert.True(Ui.WaitFor(() => Ui.Field<Button>(dialog, "btnSendToRadio").Enabled));
-                }
+                Ui.Call(dialog, "BtnRead_Click", null, EventArgs.Empty);
+                Assert.True(Ui.WaitFor(() => control.Value == 13 && !Ui.Field<bool>(dialog, "isReadingOperation"), 30000));
+
+                control.Value = 14;
+                Ui.Call(dialog, "BtnSendToRadio_Click", null, EventArgs.Empty);
+                Assert.True(Ui.WaitFor(() => SimulatedRadio.ReadMenu(manager, 80) == "005"));
+                Assert.True(Ui.WaitFor(() => Ui.Field<Button>(dialog, "btnSendToRadio").Enabled));
             });
         }
 
@@ -50,55 +57,45 @@ namespace PasscodeGen.Tests
         [Fact]
         public void NumbersTypedIntoBoxesReachTheRadioAsTyped()
         {
-            Ui.Run(() =>
+            WithDialog((dialog, manager) =>
             {
-                using (var radio = new SimulatedRadio())
-                using (var manager = radio.Connect())
-                using (var dialog = new SettingsDialog(manager, new WorkspaceDataModel()))
-                {
-                    int edits = 0;
-                    dialog.SettingsChanged += () => edits++;
-                    dialog.Show();
-                    TypeInto(Row(dialog, "F1-SET"), "1.25");
-                    TypeInto(Row(dialog, "F1-b"), "2700");
-                    Assert.True(edits > 0);
+                int edits = 0;
+                dialog.SettingsChanged += () => edits++;
+                dialog.Show();
+                TypeInto(Row(dialog, "F1-SET"), "1.25");
+                TypeInto(Row(dialog, "F1-b"), "2700");
+                Assert.True(edits > 0);
 
-                    Ui.Call(dialog, "BtnSendToRadio_Click", null, EventArgs.Empty);
-                    Assert.True(Ui.WaitFor(() => SimulatedRadio.ReadMenu(manager, 24) == "2700"));
-                    Assert.Equal("0125", SimulatedRadio.ReadMenu(manager, 23));
-                }
+                Ui.Call(dialog, "BtnSendToRadio_Click", null, EventArgs.Empty);
+                Assert.True(Ui.WaitFor(() => SimulatedRadio.ReadMenu(manager, 24) == "2700"));
+                Assert.Equal("0125", SimulatedRadio.ReadMenu(manager, 23));
             });
         }
 
         [Fact]
         public void ContrastSliderClickIsSentToTheRadio()
         {
-            Ui.Run(() =>
+            WithDialog((dialog, manager) =>
             {
-                using (var radio = new SimulatedRadio())
-                using (var manager = radio.Connect())
-                using (var dialog = new SettingsDialog(manager, new WorkspaceDataModel()))
-                {
-                    dialog.Show();
-                    var row = Row(dialog, "Contrast");
-                    var slider = (SliderEditor)row.Cells[3].Tag;
-                    slider.Size = new System.Drawing.Size(200, 20);
+                dialog.Show();
+                var row = Row(dialog, "Contrast");
+                var slider = (SliderEditor)row.Cells[3].Tag;
+                slider.Size = new System.Drawing.Size(200, 20);
 
-                    // A click four fifths along the bar, which ends before the number.
-                    int x = 4 + (200 - 36 - 8) * 4 / 5;
-                    Ui.Call(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, 10, 0));
-                    Assert.Equal("8", row.Cells[3].Value);
-                    // The dialog sends it from its queue; only then is the radio asked back, since
-                    // the dialog shows every reply it sees.
-                    var pending = Ui.Field<System.Collections.Concurrent.ConcurrentDictionary<string, int>>(dialog, "_pendingValues");
-                    Assert.True(Ui.WaitFor(() => pending.IsEmpty));
-                    Ui.WaitFor(() => false, 200);
-                    Assert.Equal("08", SimulatedRadio.ReadMenu(manager, 4));
+                // A click four fifths along the bar, which ends before the number.
+                int x = 4 + (200 - 36 - 8) * 4 / 5;
+                Ui.Call(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, 10, 0));
+                Assert.Equal("8", row.Cells[3].Value);
+                // The dialog sends it from its queue; only then is the radio asked back, since
+                // the dialog shows every reply it sees.
+                var pending = Ui.Field<System.Collections.Concurrent.ConcurrentDictionary<string, int>>(dialog, "_pendingValues");
+                Assert.True(Ui.WaitFor(() => pending.IsEmpty));
+                Ui.WaitFor(() => false, 200);
+                Assert.Equal("08", SimulatedRadio.ReadMenu(manager, 4));
 
-                    // Past the end of the bar the slider stays at its maximum.
-                    Ui.Call(slider, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 500, 10, 0));
-                    Assert.Equal(10, slider.Value);
-                }
+                // Past the end of the bar the slider stays at its maximum.
+                Ui.Call(slider, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 500, 10, 0));
+                Assert.Equal(10, slider.Value);
             });
         }
 
