@@ -214,8 +214,9 @@ namespace PasscodeGen
                         versionTextBox.Text = version;
                         cachedVersion = version;
 
-                        // The event fires on FW only if SN has already arrived. If SN arrives
-                        // first it fires from the SN branch, with an empty version.
+                        // Whichever of SN and FW arrives second fires the event, with both.
+                        if (GetValueFromSettings("3") != version)
+                            UpdateSettingsFile(version, null);
                         if (!string.IsNullOrEmpty(cachedSerialNumber) && !transceiverAlreadyIdentified)
                         {
                             transceiverAlreadyIdentified = true;
@@ -239,12 +240,11 @@ namespace PasscodeGen
                         // Save serial number only when it differs from the stored one
                         if (GetValueFromSettings("2") != upSerialNumber)
                         {
-                            // The current version box text is written to row "3" at the same time,
-                            // which can be empty if FW has not replied yet.
-                            UpdateSettingsFile(versionTextBox.Text, upSerialNumber);
+                            // Row "3" is written with the version when FW replies.
+                            UpdateSettingsFile(null, upSerialNumber);
                         }
 
-                        if (!transceiverAlreadyIdentified)
+                        if (!transceiverAlreadyIdentified && !string.IsNullOrEmpty(cachedVersion))
                         {
                             transceiverAlreadyIdentified = true;
                             TransceiverIdentified?.Invoke(upSerialNumber, cachedVersion);
@@ -447,8 +447,9 @@ namespace PasscodeGen
                     UpdateRtsButtonAppearance();
 
                     // Cleared on each connect so TransceiverIdentified can fire once for the new
-                    // connection.
+                    // connection, with the version this radio reports.
                     transceiverAlreadyIdentified = false;
+                    cachedVersion = "";
 
                     // Lock the device info fields while connected
                     versionTextBox.ReadOnly = true;
@@ -862,6 +863,9 @@ namespace PasscodeGen
                 else
                 {
                     AppendToTerminal("DTR signal control failed\r\n");
+                    // MENU 32 goes back to the 0 it was read as.
+                    if (originalDtrMenuValue == 0)
+                        await Task.Run(() => comPortManager.SetMenuValue(32, 0));
                 }
             }
             else
@@ -1548,9 +1552,9 @@ namespace PasscodeGen
             int w = this.ClientSize.Width;
             int h = this.ClientSize.Height;
 
-            // Preserve the last good value so a transient small-height
-            // ClientSize read can't shrink scrollablePanel.
-            if (h > _lastGoodClientH) _lastGoodClientH = h;
+            // Preserve the last good value so the small ClientSize read while the window is
+            // minimized can't shrink scrollablePanel.
+            if (FindForm()?.WindowState != FormWindowState.Minimized) _lastGoodClientH = h;
             else if (_lastGoodClientH > 0 && h < _lastGoodClientH - 50) h = _lastGoodClientH;
 
             if (vScrollBar != null)

@@ -459,6 +459,8 @@ namespace PasscodeGen
                     // and FileSaveAs_Click starts from a blank filename.
                     isFileViewMode = false;
                     fileManager.CurrentFilePath = null;
+                    // Open editors show the new workspace, so their syncs carry no old values.
+                    UpdateOpenFormsAndDeviceInfo();
                     // Don't save yet - wait for "Save As" to be clicked
                 }
             }
@@ -589,6 +591,8 @@ namespace PasscodeGen
             {
                 bool exists = await dbManager.TransceiverExistsAsync(currentUpSerialNumber);
                 if (!exists && !createIfMissing) return; // Only update profiles that already exist
+                // A file opened while this awaited is not this radio's profile either.
+                if (isFileViewMode) return;
 
                 // Ensure DeviceInfo has the correct UpSerialNumber and FirmwareVersion from the cached values
                 if (comPortTab is not null)
@@ -614,9 +618,9 @@ namespace PasscodeGen
                     currentWorkspaceData.DeviceInfo?.InstalledOptions ?? "",
                     currentWorkspaceData);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Silently fail
+                MessageBox.Show("Error saving the transceiver profile: " + UserErrorMessages.Friendly(ex), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -920,10 +924,7 @@ namespace PasscodeGen
             if (isClosingConfirmed) return; // user already chose Save or Close
             SyncOpenFormsToWorkspace();
             if (!workspaceDirty) return;
-            // With no file path there is no file to save to, so a dirty workspace closes without a
-            // prompt. The Save As branch below is therefore only reached if the path is cleared
-            // while the prompt is shown.
-            if (string.IsNullOrEmpty(fileManager.CurrentFilePath)) return; // nowhere to save - allow close silently
+            // With no file path, Yes saves through Save As.
             // Temporarily cancel the close to show the confirmation dialog
             e.Cancel = true;
             var confirm = MessageBox.Show("You have unsaved changes. Save them before closing?", "Unsaved Changes", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
@@ -993,9 +994,9 @@ namespace PasscodeGen
 
         private void Bands_Click(object? sender, EventArgs e)
         {
-            // This flag is true whenever a file path is set, which also happens after a database
-            // profile is loaded, not only after File > Open.
-            bool isInFileViewMode = !string.IsNullOrEmpty(fileManager.CurrentFilePath);
+            // Only an opened file is viewed; a loaded database profile keeps its path but is the
+            // connected radio's.
+            bool isInFileViewMode = isFileViewMode;
             var bandSettings = new PasscodeGen.Forms.BandSettings.BandSettingsForm(comPortTab.ComPortManager, currentWorkspaceData, isInFileViewMode);
             bandSettings.SettingsChanged += () => {
                 bandSettings.SyncToWorkspace(currentWorkspaceData);

@@ -319,8 +319,13 @@ namespace PasscodeGen
                             if (gridRow.Cells["Description"].Value?.ToString() != FormatDescriptionForGrid(fileDesc))
                                 gridRow.Cells["Description"].Value = FormatDescriptionForGrid(fileDesc);
                         }
-                        CheckAndAddControlForRow(gridRow.Index);
-                        UpdateParameterControlFromFile(paramName, initialValue);
+                        // A row that fails to load leaves the following rows loading.
+                        try
+                        {
+                            CheckAndAddControlForRow(gridRow.Index);
+                            UpdateParameterControlFromFile(paramName, initialValue);
+                        }
+                        catch (Exception) { }
                         break;
                     }
                 }

@@ -48,8 +48,11 @@ namespace PasscodeGen
                     if (versionProp != null && !string.IsNullOrEmpty(versionProp.GetValue(form1Parent.comPortTab)?.ToString()))
                         version = versionProp.GetValue(form1Parent.comPortTab).ToString();
                 }
-                // UpdateDeviceInfoGrid touches grid cells directly from this thread.
-                UpdateDeviceInfoGrid(serial, version);
+                // The grid is updated on the UI thread.
+                if (this.InvokeRequired)
+                    this.BeginInvoke(new Action(() => UpdateDeviceInfoGrid(serial, version)));
+                else
+                    UpdateDeviceInfoGrid(serial, version);
             }
             responseBuffer += data;
             if (responseBuffer.Contains(";"))
@@ -104,7 +107,7 @@ namespace PasscodeGen
                                 if (int.TryParse(valueStr, out int intValue))
                                 {
                                     if (this.InvokeRequired)
-                                        this.Invoke(new Action(() => UpdateParameterControl(parameterName, intValue)));
+                                        this.BeginInvoke(new Action(() => UpdateParameterControl(parameterName, intValue)));
                                     else
                                         UpdateParameterControl(parameterName, intValue);
 
@@ -134,7 +137,7 @@ namespace PasscodeGen
 
                             double doubleValue = DecodeFloatingPointValue(floatValue);
                             if (this.InvokeRequired)
-                                this.Invoke(new Action(() => UpdateParameterControl(parameterName, doubleValue)));
+                                this.BeginInvoke(new Action(() => UpdateParameterControl(parameterName, doubleValue)));
                             else
                                 UpdateParameterControl(parameterName, doubleValue);
                             var pendObj = pendingResponseObject;
@@ -172,7 +175,7 @@ namespace PasscodeGen
                                 int signedVal = sign * intValue;
                                 receivedValue = signedVal;
                                 if (this.InvokeRequired)
-                                    this.Invoke(new Action(() => UpdateParameterControl(parameterName, signedVal)));
+                                    this.BeginInvoke(new Action(() => UpdateParameterControl(parameterName, signedVal)));
                                 else
                                     UpdateParameterControl(parameterName, signedVal);
                                 var pendInt = pendingResponse;
@@ -346,12 +349,15 @@ namespace PasscodeGen
             {
                 isReadingOperation = true;
                 suppressParameterCommands = true;
+                // -1 is a failed read: it is neither shown nor taken as the baseline.
                 int contrastValue = ReadParameterValue("004");
-                UpdateParameterControl("Contrast", contrastValue);
+                if (contrastValue != -1) UpdateParameterControl("Contrast", contrastValue);
                 int brightnessValue = ReadParameterValue("005");
-                UpdateParameterControl("LED", brightnessValue);
+                if (brightnessValue != -1) UpdateParameterControl("LED", brightnessValue);
                 int colorValue = ReadParameterValue("006");
-                UpdateParameterControl("COLOR", colorValue);
+                if (colorValue != -1) UpdateParameterControl("COLOR", colorValue);
+                if (contrastValue == -1 || brightnessValue == -1 || colorValue == -1)
+                    throw new TimeoutException("The transceiver did not answer every parameter.");
                 if (showSuccessMessage)
                     MessageBox.Show("Transceiver parameters read successfully!", "Read Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
@@ -435,7 +441,7 @@ namespace PasscodeGen
                             sliderEditor.Visible = true;
                             controlIntendedVisibility[sliderEditor] = true;
 
-                            if (value is int intValue)
+                            if (value is int intValue && intValue >= sliderEditor.Minimum && intValue <= sliderEditor.Maximum)
                             {
                                 sliderEditor.Value = intValue;
                                 row.Cells[3].Value = intValue.ToString();
@@ -589,7 +595,7 @@ namespace PasscodeGen
                             if (intVal < 0)
                             {
                                 string valueDigits = Math.Abs(intVal).ToString("D3");
-                                string signedStr = valueDigits.Insert(3 - valueDigits.Length, "-");
+                                string signedStr = valueDigits.Insert(0, "-");
                                 commandToSend = "EX" + menuNumber + "0000" + signedStr + ";";
                             }
                             else
@@ -854,8 +860,8 @@ namespace PasscodeGen
 
 
         /// <summary>
-        /// A background loop that wakes every 20 ms and sends at most one queued value per wake. It
-        /// never exits normally; the running flag is cleared only if the loop throws.
+        /// A background loop that wakes every 20 ms and sends at most one queued value per wake,
+        /// until the dialog is disposed; the running flag is also cleared if the loop throws.
         /// </summary>
         private void StartCommandQueueProcessor()
         {
@@ -866,7 +872,7 @@ namespace PasscodeGen
             {
                 try
                 {
-                    while (true)
+                    while (!IsDisposed)
                     {
                         Thread.Sleep(20);
 

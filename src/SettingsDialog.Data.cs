@@ -115,7 +115,7 @@ namespace PasscodeGen
         {
             PopulateGrid();
             LoadDeviceInfoFromFile();
-            if (!string.IsNullOrEmpty(FirmwareVersion))
+            if (!string.IsNullOrEmpty(FirmwareVersion) && settingsGrid.Rows.Count > 2)
                 settingsGrid.Rows[2].Cells[3].Value = FirmwareVersion;
             SetRowEditability();
         }

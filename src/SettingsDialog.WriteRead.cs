@@ -267,6 +267,7 @@ namespace PasscodeGen
             var repositionTimer = new Timer { Interval = 1000 };
             repositionTimer.Tick += (s, e) => RepositionHostedControls();
             repositionTimer.Start();
+            FormClosed += (s, e) => repositionTimer.Dispose();
 
             ResumeLayout(false);
         }
@@ -348,7 +349,7 @@ namespace PasscodeGen
             isReadingOperation = true;
             // Cancels any read still running so two reads do not interleave on the port.
             readCancellationTokenSource?.Cancel();
-            readCancellationTokenSource = new System.Threading.CancellationTokenSource();
+            var thisRead = readCancellationTokenSource = new System.Threading.CancellationTokenSource();
             try
             {
                 LoadControlsAfterRead();
@@ -485,25 +486,28 @@ namespace PasscodeGen
             finally
             {
                 // Runs even on an early return or an exception, so the port tab buttons and the
-                // read flag are always restored.
-                parentForm?.comPortTab?.EnableControlButtons();
-                isReadingOperation = false;
-                bool valuesChanged = false;
-                foreach (DataGridViewRow row in settingsGrid.Rows)
+                // read flag are always restored: by the newer read when one cancelled this one.
+                if (thisRead == readCancellationTokenSource)
                 {
-                    if (!IsSendableParameterRow(row, out string rowNum, out _))
-                        continue;
-
-                    string currentValue = GetCurrentValueFromRow(row);
-                    if (!preReadValues.TryGetValue(rowNum, out string preRead) || currentValue != preRead)
+                    parentForm?.comPortTab?.EnableControlButtons();
+                    isReadingOperation = false;
+                    bool valuesChanged = false;
+                    foreach (DataGridViewRow row in settingsGrid.Rows)
                     {
-                        valuesChanged = true;
-                        break;
+                        if (!IsSendableParameterRow(row, out string rowNum, out _))
+                            continue;
+
+                        string currentValue = GetCurrentValueFromRow(row);
+                        if (!preReadValues.TryGetValue(rowNum, out string preRead) || currentValue != preRead)
+                        {
+                            valuesChanged = true;
+                            break;
+                        }
                     }
+                    CaptureAllParameterBaselines();
+                    if (valuesChanged)
+                        SettingsChanged?.Invoke();
                 }
-                CaptureAllParameterBaselines();
-                if (valuesChanged)
-                    SettingsChanged?.Invoke();
             }
         }
 
@@ -524,7 +528,7 @@ namespace PasscodeGen
 
         /// <summary>
         /// Sends only the non-empty values that differ from their baseline, on a worker thread. A
-        /// successful send moves that row's baseline to the sent value. Returns the number of
+        /// successful send moves that row's baseline to the sent value, back on the UI thread. Returns the number of
         /// values sent; 0 when not connected.
         /// </summary>
         private async Task<int> SendChangedParametersToRadioAsync()
@@ -549,7 +553,7 @@ namespace PasscodeGen
                 toSend.Add((rowNum, paramName, currentValue));
             }
 
-            int sentCount = 0;
+            var sent = new List<(string rowNum, string paramName, string value)>();
             // Runs off the UI thread because each send sleeps 150 ms. GetCurrentValueFromRow runs
             // before this, while still on the UI thread.
             await Task.Run(() =>
@@ -557,14 +561,13 @@ namespace PasscodeGen
                 foreach (var item in toSend)
                 {
                     if (SendParameterToRadio(item.paramName, item.value))
-                    {
-                        sentCount++;
-                        originalParameterValues[item.rowNum] = item.value;
-                    }
+                        sent.Add(item);
                 }
             });
+            foreach (var item in sent)
+                originalParameterValues[item.rowNum] = item.value;
 
-            return sentCount;
+            return sent.Count;
         }
 
         /// <summary>

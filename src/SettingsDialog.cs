@@ -197,22 +197,21 @@ namespace PasscodeGen
         }
 
         /// <summary>
-        /// DeviceInfo is dereferenced before its null check further down, so a workspace with a
-        /// null DeviceInfo throws here. Serial goes to row 0, uP serial to row 1, firmware to row
-        /// 2.
+        /// A workspace with a null DeviceInfo leaves the device rows as they are. Serial goes to
+        /// row 0, uP serial to row 1, firmware to row 2.
         /// </summary>
         public void LoadFromWorkspace(WorkspaceDataModel workspaceData)
         {
             if (workspaceData == null) return;
-            if (!string.IsNullOrEmpty(workspaceData.DeviceInfo.SerialNumber))
+            if (!string.IsNullOrEmpty(workspaceData.DeviceInfo?.SerialNumber))
             {
                 if (settingsGrid.Rows.Count > 0)
                     settingsGrid.Rows[0].Cells[3].Value = workspaceData.DeviceInfo.SerialNumber;
                 SerialNumber = workspaceData.DeviceInfo.SerialNumber;
             }
-            if (!string.IsNullOrEmpty(workspaceData.DeviceInfo.UpSerialNumber) && settingsGrid.Rows.Count > 1)
+            if (!string.IsNullOrEmpty(workspaceData.DeviceInfo?.UpSerialNumber) && settingsGrid.Rows.Count > 1)
                 settingsGrid.Rows[1].Cells[3].Value = workspaceData.DeviceInfo.UpSerialNumber;
-            if (!string.IsNullOrEmpty(workspaceData.DeviceInfo.FirmwareVersion))
+            if (!string.IsNullOrEmpty(workspaceData.DeviceInfo?.FirmwareVersion))
             {
                 if (settingsGrid.Rows.Count > 2)
                     settingsGrid.Rows[2].Cells[3].Value = workspaceData.DeviceInfo.FirmwareVersion;

@@ -229,7 +229,14 @@ namespace PasscodeGen.Forms
                     // Stopped before the await, so a slow search cannot be re-entered by the next
                     // tick.
                     _searchDebounceTimer.Stop();
-                    await DoSearchAsync(cmbProfiles.Text?.Trim() ?? "");
+                    // A failed search leaves the list as it was; nothing above catches it.
+                    try
+                    {
+                        await DoSearchAsync(cmbProfiles.Text?.Trim() ?? "");
+                    }
+                    catch (Exception)
+                    {
+                    }
                 };
             }
 

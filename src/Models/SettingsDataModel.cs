@@ -154,7 +154,9 @@ namespace PasscodeGen.Models
                     if (!string.IsNullOrWhiteSpace(line))
                     {
                         var parts = line.Split('\t');
-                        if (parts.Length > 0)
+                        // Rows that LoadParametersFromFile reads come from the list alone, so a
+                        // removed one stays removed.
+                        if (parts.Length > 0 && !(parts.Length >= 4 && int.TryParse(parts[0].Trim(), out _)))
                         {
                             // Rows are keyed by the trimmed first column, so the header row is
                             // kept under the key "ID". A later row with the same ID replaces an
@@ -172,8 +174,8 @@ namespace PasscodeGen.Models
                     string safeDescription = (param.Description ?? "").Replace("\r\n", " ").Replace("\n", " ");
                     // Use agpz.exe 5-column format: ID, Parameter, Description, Initial value, New value
                     string line = $"{param.Id}\t{param.Name}\t{safeDescription}\t{param.InitialValue}\t{param.NewValue}";
-                    // A row from the list replaces the file row with the same ID. File rows whose
-                    // IDs are not in the list are written back unchanged.
+                    // A row from the list replaces a kept file row with the same ID. The kept file
+                    // rows whose IDs are not in the list are written back unchanged.
                     parameterMap[param.Id] = line;
                 }
 
@@ -189,6 +191,7 @@ namespace PasscodeGen.Models
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

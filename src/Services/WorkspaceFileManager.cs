@@ -255,7 +255,7 @@ namespace PasscodeGen.Services
             await _fileGate.WaitAsync();
             try
             {
-                lines = await Task.Run(() => ReadLinesHandlingQuotes(filePath));
+                lines = await Task.Run(() => ReadLinesHandlingQuotes(filePath, isCsv));
             }
             finally
             {
@@ -659,7 +659,7 @@ namespace PasscodeGen.Services
             }
         }
 
-        private static List<string> ReadLinesHandlingQuotes(string filePath)
+        private static List<string> ReadLinesHandlingQuotes(string filePath, bool isCsv)
         {
             List<string> lines = new List<string>();
             if (!File.Exists(filePath)) return lines;
@@ -671,12 +671,12 @@ namespace PasscodeGen.Services
             for (int i = 0; i < fullText.Length; i++)
             {
                 char c = fullText[i];
-                // Quote state is tracked here only so that line breaks inside a quoted CSV field
-                // stay part of one logical line; the quote characters themselves are kept so
-                // SplitLine can still see field boundaries and doubled quotes. A doubled quote
-                // flips the state twice, leaving it unchanged, which is why a plain toggle is
-                // enough.
-                if (c == '"')
+                // Quote state is tracked here, for CSV only (a tab file's quotes are plain text),
+                // so that line breaks inside a quoted CSV field stay part of one logical line; the
+                // quote characters themselves are kept so SplitLine can still see field
+                // boundaries and doubled quotes. A doubled quote flips the state twice, leaving it
+                // unchanged, which is why a plain toggle is enough.
+                if (c == '"' && isCsv)
                 {
                     inQuotes = !inQuotes;
                     sb.Append(c);
