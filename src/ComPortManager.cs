@@ -930,7 +930,7 @@ namespace PasscodeGen
                         return response.Trim();
                     }
                     waitingForResponse = false;
-                    return response;
+                    return null;
                 }
                 catch (Exception)
                 {

@@ -145,9 +145,7 @@ namespace PasscodeGen
             // 2. Draw label text on the left
             using (SolidBrush textBrush = new SolidBrush(isRadioConnected ? Color.White : Color.FromArgb(210, 210, 210)))
             {
-                StringFormat sf = new StringFormat();
-                sf.Alignment = StringAlignment.Near;
-                sf.LineAlignment = StringAlignment.Center;
+                using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center })
                 using (Font font = new Font("Segoe UI", 10f, FontStyle.Bold))
                 {
                     // The label has a fixed 40 px box starting at x = 6. Longer text is wrapped or

@@ -39,6 +39,9 @@ namespace PasscodeGen.Controls.AntennaTuner
                         // Rounds to the nearest multiple of Step counted from zero, not from
                         // Minimum. For example, with Step 5, 12 becomes 10 and 13 becomes 15.
                         newValue = (int)(Math.Round((double)value / _step) * _step);
+                        // A multiple rounded past a limit steps back inside the range.
+                        if (newValue > _maxValue) newValue -= _step;
+                        if (newValue < _minValue) newValue += _step;
                     }
                     
                     // Rounding can land back on the current value, and in that case no event is
@@ -62,10 +65,13 @@ namespace PasscodeGen.Controls.AntennaTuner
             set 
             { 
                 _minValue = value; 
-                // Clamps the backing field directly. The angle is not recomputed and ValueChanged
-                // is not raised here.
-                if (_value < _minValue) _value = _minValue;
+                // Clamps the backing field directly, then moves the pointer to the new range;
+                // ValueChanged is raised when the value was clamped.
+                bool clamped = _value < _minValue;
+                if (clamped) _value = _minValue;
+                UpdateAngleFromValue();
                 Invalidate();
+                if (clamped) ValueChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
@@ -75,10 +81,12 @@ namespace PasscodeGen.Controls.AntennaTuner
             set 
             { 
                 _maxValue = value; 
-                // Same as Minimum: the field is clamped without updating the angle or raising
-                // ValueChanged.
-                if (_value > _maxValue) _value = _maxValue;
+                // Same as Minimum.
+                bool clamped = _value > _maxValue;
+                if (clamped) _value = _maxValue;
+                UpdateAngleFromValue();
                 Invalidate();
+                if (clamped) ValueChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 

@@ -74,9 +74,9 @@ namespace PasscodeGen.Controls.AntennaTuner
             set
             {
                 // Input is clamped to 0..15. A new target restarts the animation from wherever the
-                // needle currently is.
+                // needle currently is; so does the index a sweep is passing, which is not its target.
                 int id = Math.Max(0, Math.Min(15, value));
-                if (id == _value) return;
+                if (id == _value && _targetSvgX == ValueToSvgX[id]) return;
                 _value = id;
                 _targetSvgX = ValueToSvgX.ContainsKey(_value) ? ValueToSvgX[_value] : 213.758f;
                 _animStartX = _currentSvgX;
@@ -150,8 +150,8 @@ namespace PasscodeGen.Controls.AntennaTuner
             lock (_assetLoadGate)
             {
                 // Assets are loaded once per process and shared by every instance. The first
-                // control starts the background load.
-                if (_sharedScaleSvg != null || _sharedCursorSvg != null)
+                // control starts the background load; until both are in, a control waits for it.
+                if (_sharedScaleSvg != null && _sharedCursorSvg != null)
                 {
                     _scaleSvg = _sharedScaleSvg;
                     _cursorSvg = _sharedCursorSvg;

@@ -600,10 +600,15 @@ namespace PasscodeGen.Forms.AntennaTuner
                 // Send the current L/C/HiZ snapshot
                 SendCombinedParameterCommand();
             }
+            catch (Exception)
+            {
+                // A failed menu call ends tuning as Stop does, giving back what was changed.
+                StopButton_Click(this, EventArgs.Empty);
+                return;
+            }
             finally
             {
-                // Pollers restart even if a menu call throws; the buttons, though, stay in the
-                // tuning state.
+                // Pollers restart even if a menu call throws.
                 swrTimer.Start();
                 readTimer.Start();
             }
@@ -647,14 +652,23 @@ namespace PasscodeGen.Forms.AntennaTuner
 
             comPortManager.SetDtrEnable(false);
 
-            if (originalDtrMenuValue == 0)
-                await Task.Run(() => comPortManager.SetMenuValue(32, 0));
+            // A restore that throws does not keep the next one from running.
+            try
+            {
+                if (originalDtrMenuValue == 0)
+                    await Task.Run(() => comPortManager.SetMenuValue(32, 0));
+            }
+            catch (Exception) { }
             // Cleared straight after use so a later Stop or close does not restore it twice.
             originalDtrMenuValue = null;
 
             // Restore menu 1 RF POWER to its original level
-            if (originalPowerMenuValue.HasValue)
-                await Task.Run(() => comPortManager.SetNumericMenuValue(1, originalPowerMenuValue.Value, 2));
+            try
+            {
+                if (originalPowerMenuValue.HasValue)
+                    await Task.Run(() => comPortManager.SetNumericMenuValue(1, originalPowerMenuValue.Value, 2));
+            }
+            catch (Exception) { }
             originalPowerMenuValue = null;
         }
 

@@ -26,6 +26,8 @@ namespace PasscodeGen.Forms.AudioDiagnostic
         // notifications can't call back into a disposed WASAPI engine and
         // rebuild a stale dropdown.
         private bool isShuttingDown = false;
+        // Counts LoadDevices runs; a run that a newer one or the close overtook keeps nothing.
+        private int loadDevicesRun;
         private const int WM_DEVICECHANGE = 0x0219;
 
         public AudioDiagnosticForm()
@@ -83,6 +85,7 @@ namespace PasscodeGen.Forms.AudioDiagnostic
         /// </summary>
         private async void LoadDevices()
         {
+            int run = ++loadDevicesRun;
             // Cache selected device names before refreshing dropdowns
             string lastOutput = comboOutput.SelectedItem?.ToString();
             string lastInput = comboInput.SelectedItem?.ToString();
@@ -136,7 +139,7 @@ namespace PasscodeGen.Forms.AudioDiagnostic
             // 300 ms (capture) before the lists are filled.
             foreach (var dev in candidateOutputs)
             {
-                if (await ProbeRenderDeviceAsync(dev))
+                if (await ProbeRenderDeviceAsync(dev) && run == loadDevicesRun && !isShuttingDown)
                 {
                     comboOutput.Items.Add(new DeviceItem { Device = dev, Name = dev.FriendlyName });
                 }
@@ -147,7 +150,7 @@ namespace PasscodeGen.Forms.AudioDiagnostic
             }
             foreach (var dev in captureCandidates)
             {
-                if (await ProbeCaptureDeviceAsync(dev))
+                if (await ProbeCaptureDeviceAsync(dev) && run == loadDevicesRun && !isShuttingDown)
                 {
                     comboInput.Items.Add(new DeviceItem { Device = dev, Name = dev.FriendlyName });
                 }
@@ -157,6 +160,7 @@ namespace PasscodeGen.Forms.AudioDiagnostic
                 }
             }
 
+            if (run != loadDevicesRun || isShuttingDown) return;
             // Restore selection, defaulting to first device
             if (comboOutput.Items.Count > 0)
             {
@@ -484,6 +488,8 @@ namespace PasscodeGen.Forms.AudioDiagnostic
             }
             catch (Exception ex)
             {
+                // The player that failed is released, so the next Test starts a new one.
+                StopTest();
                 MessageBox.Show("Error starting playback: " + UserErrorMessages.Friendly(ex));
             }
         }

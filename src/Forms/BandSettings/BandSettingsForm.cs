@@ -309,7 +309,7 @@ namespace PasscodeGen.Forms.BandSettings
 
 
             // Send to transceiver
-            await SendBandSettingsToTransceiver();
+            bool sent = await SendBandSettingsToTransceiver();
 
             // If the form was closed while the send was running, stop here
             // without touching any controls (they have already been disposed).
@@ -322,6 +322,8 @@ namespace PasscodeGen.Forms.BandSettings
             btnRead.Enabled = true;
             btnWrite.Enabled = true;
             subtitleLabel.Text = DefaultSubtitleText;
+            // A failed send has shown its error; nothing is saved or reported as written.
+            if (!sent) return;
 
             // Save settings (silent, no message box)
             SaveBandSettings();
@@ -371,7 +373,8 @@ namespace PasscodeGen.Forms.BandSettings
                 string highShort = highValue.ToUpper() == "OFF" ? "OFF" : new string(highValue.Where(c => char.IsDigit(c)).ToArray());
                 
                 // Validate low limit - must be 1000-99999
-                if (lowShort != "OFF" && !string.IsNullOrEmpty(lowShort))
+                // A value with no digits, such as the "..." shown while reading, is no limit.
+                if (lowShort != "OFF")
                 {
                     if (!int.TryParse(lowShort, out int lowFreq) || lowFreq < 1000 || lowFreq > 99999)
                     {
@@ -382,7 +385,7 @@ namespace PasscodeGen.Forms.BandSettings
                 }
                 
                 // Validate high limit - must be 1000-99999
-                if (highShort != "OFF" && !string.IsNullOrEmpty(highShort))
+                if (highShort != "OFF")
                 {
                     if (!int.TryParse(highShort, out int highFreq) || highFreq < 1000 || highFreq > 99999)
                     {
@@ -536,6 +539,8 @@ namespace PasscodeGen.Forms.BandSettings
                 // Close() from the finally block below raises FormClosing again. This lets that
                 // second pass through only once the send has finished and readyToClose is set.
                 e.Cancel = !readyToClose;
+                if (readyToClose && comPortManager != null)
+                    comPortManager.ConnectionStatusChanged -= ComPortManager_ConnectionStatusChanged;
                 return;
             }
             
@@ -584,10 +589,10 @@ namespace PasscodeGen.Forms.BandSettings
 
                     try
                     {
-                        await SendBandSettingsToTransceiver();
+                        bool sent = await SendBandSettingsToTransceiver();
                         
-                        // Only touch UI/data if the form is still alive
-                        if (!IsDisposed)
+                        // Only touch UI/data if the form is still alive and the send went out
+                        if (!IsDisposed && sent)
                         {
                             SaveBandSettings();
                             subtitleLabel.Text = SavedSuccessSubtitleText;
@@ -631,7 +636,10 @@ namespace PasscodeGen.Forms.BandSettings
             }
         }
 
-        private async Task SendBandSettingsToTransceiver()
+        /// <summary>
+        /// True only when every changed limit reached the radio; a failure has shown its error.
+        /// </summary>
+        private async Task<bool> SendBandSettingsToTransceiver()
         {
             // Cancel any previous operation
             cancellationTokenSource?.Cancel();
@@ -642,7 +650,7 @@ namespace PasscodeGen.Forms.BandSettings
             {
                 // Nothing is written and originalBandValues is left alone, so the changes still
                 // count as unsent.
-                if (comPortManager == null || !comPortManager.IsConnected) return;
+                if (comPortManager == null || !comPortManager.IsConnected) return false;
 
                 // Send each band's settings to the transceiver (only changed values)
                 int changedCount = 0;
@@ -676,7 +684,8 @@ namespace PasscodeGen.Forms.BandSettings
                         // Send low limit if changed
                         if (lowChanged)
                         {
-                            comPortManager.WriteBandLimit(band.BandNumber, false, band.LowLimit);
+                            if (!comPortManager.WriteBandLimit(band.BandNumber, false, band.LowLimit))
+                                throw new System.IO.IOException("The low limit of band " + band.BandNumber + " was not sent.");
                             changedCount++;
                             await Task.Delay(300); // Wait 300ms between commands for radio to process
                         }
@@ -690,7 +699,8 @@ namespace PasscodeGen.Forms.BandSettings
                         // Send high limit if changed
                         if (highChanged)
                         {
-                            comPortManager.WriteBandLimit(band.BandNumber, true, band.HighLimit);
+                            if (!comPortManager.WriteBandLimit(band.BandNumber, true, band.HighLimit))
+                                throw new System.IO.IOException("The high limit of band " + band.BandNumber + " was not sent.");
                             changedCount++;
                             await Task.Delay(300); // Wait 300ms between commands for radio to process
                         }
@@ -702,7 +712,7 @@ namespace PasscodeGen.Forms.BandSettings
                 {
                     // When cancelled, the originals are not updated, so any limits not yet written
                     // still compare as changed.
-                    return;
+                    return false;
                 }
 
                 // Successful write - this grid content is now what the transceiver holds
@@ -712,6 +722,7 @@ namespace PasscodeGen.Forms.BandSettings
                     // again.
                     originalBandValues[band.BandNumber] = (band.LowLimit, band.HighLimit);
                 }
+                return true;
             }
             catch (Exception ex)
             {
@@ -720,6 +731,7 @@ namespace PasscodeGen.Forms.BandSettings
                     MessageBox.Show($"Error sending settings to transceiver: {UserErrorMessages.Friendly(ex)}", "Communication Error", 
                         MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
+                return false;
             }
         }
 

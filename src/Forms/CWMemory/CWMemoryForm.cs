@@ -64,7 +64,7 @@ namespace PasscodeGen.Forms.CWMemory
             if (comPortManager != null)
             {
                 comPortManager.ConnectionStatusChanged += ComPortManager_ConnectionStatusChanged;
-                FormClosing += (s, e) =>
+                FormClosed += (s, e) =>
                 {
                     comPortManager.ConnectionStatusChanged -= ComPortManager_ConnectionStatusChanged;
                 };
@@ -642,10 +642,12 @@ namespace PasscodeGen.Forms.CWMemory
                         break;
                     }
                     writtenCount++;
+                    originalMemoryData[i] = currentMessage;
                 }
             }
 
-            if (writtenCount > 0)
+            // Only a write that sent every change takes all messages as sent.
+            if (writtenCount > 0 && !writeFailed && !cancellationToken.IsCancellationRequested)
             {
                 CaptureOriginalMemoryData();
             }
@@ -711,8 +713,9 @@ namespace PasscodeGen.Forms.CWMemory
                 subtitleLabel!.Text = SendingSubtitleText;
                 try
                 {
-                    await WriteChangedMessagesToRadioAsync();
-                    if (!IsDisposed)
+                    var (_, writeFailed) = await WriteChangedMessagesToRadioAsync();
+                    // A failed send has shown its own error, so it is not reported as saved.
+                    if (!IsDisposed && !writeFailed)
                     {
                         subtitleLabel.Text = SavedSuccessSubtitleText;
                         // The pause keeps the saved message visible long enough to read before the

@@ -167,7 +167,8 @@ namespace PasscodeGen.Forms.MemoryCells
                 memoryGrid.EndEdit();
             }
 
-            workspaceData.MemoryChannels.Clear();
+            // VFO entries are not shown here, so they stay in the workspace as they are.
+            workspaceData.MemoryChannels.RemoveAll(c => !IsVfoChannel(c.Number));
             foreach (var cell in memoryDataList)
             {
                 workspaceData.MemoryChannels.Add(cell);

@@ -458,6 +458,12 @@ namespace PasscodeGen.Forms.MemoryCells
                 int changedCount = await WriteChangedChannelsToTransceiverAsync();
 
                 if (this.IsDisposed) return;
+                // A close that cancelled the write part way leaves every channel still unsent.
+                if (cancellationTokenSource.IsCancellationRequested)
+                {
+                    MessageBox.Show("Writing was cancelled; not every memory channel was written.", "Cancelled", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return;
+                }
 
                 if (changedCount == 0)
                 {
