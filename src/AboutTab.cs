@@ -103,9 +103,12 @@ namespace PasscodeGen
                 string icoFullPath = Path.Combine(Application.StartupPath, "images", "icon.png");
                 if (File.Exists(icoFullPath))
                 {
+                    // A copy, since an image read from a stream needs that stream for as long as it
+                    // is drawn.
                     using (FileStream fs = new FileStream(icoFullPath, FileMode.Open, FileAccess.Read))
+                    using (Image loaded = Image.FromStream(fs))
                     {
-                        logoBox.Image = Image.FromStream(fs);
+                        logoBox.Image = new Bitmap(loaded);
                     }
                 }
             }
@@ -148,19 +151,19 @@ namespace PasscodeGen
             versionLabel.Paint += (s, ev) =>
             {
                 var rect = new Rectangle(0, 0, versionLabel.Width - 1, versionLabel.Height - 1);
-                var path = new GraphicsPath();
+                using var path = new GraphicsPath();
                 int r = 20;
                 path.AddArc(rect.X, rect.Y, r, r, 180, 90);
                 path.AddArc(rect.Right - r, rect.Y, r, r, 270, 90);
                 path.AddArc(rect.Right - r, rect.Bottom - r, r, r, 0, 90);
                 path.AddArc(rect.X, rect.Bottom - r, r, r, 90, 90);
                 path.CloseFigure();
-                using (SolidBrush b = new SolidBrush(Color.White))
+                using (SolidBrush b = new SolidBrush(Color.White), textBrush = new SolidBrush(PrimaryColor))
                 {
                     ev.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                     ev.Graphics.FillPath(b, path);
                     ev.Graphics.DrawString(versionLabel.Text, versionLabel.Font,
-                        new SolidBrush(PrimaryColor), new PointF(2, 2));
+                        textBrush, new PointF(2, 2));
                 }
             };
             headerPanel.Controls.Add(versionLabel);

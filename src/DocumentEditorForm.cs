@@ -173,7 +173,10 @@ namespace PasscodeGen
             e.Graphics.DrawRectangle(Pens.LightGray, 0, 0, PAGE_WIDTH, PAGE_HEIGHT);
 
             // Element bounds are refreshed during painting, so hit tests for the title, subtitle
-            // and options line depend on at least one paint having happened.
+            // and options line depend on at least one paint having happened. Row heights are
+            // measured again on each paint, so edited text, a new font size or a dragged border
+            // resizes its row.
+            Array.Clear(calculatedRowHeights, 0, calculatedRowHeights.Length);
             RenderDocument(e.Graphics, false, new RectangleF(0, 0, PAGE_WIDTH, PAGE_HEIGHT), false);
         }
 
@@ -336,7 +339,7 @@ namespace PasscodeGen
                             
                             Font cellFont = getCachedFont(cell.FontName, cell.FontSize, cell.Style);
                             Brush cB = getCachedBrush(cell.ForeColor);
-                            StringFormat cellSf = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.Word, Alignment = cell.Alignment };
+                            using StringFormat cellSf = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.Word, Alignment = cell.Alignment };
                             if (c == 0) cellSf.Alignment = StringAlignment.Center;
 
                             RectangleF textRect = new RectangleF(currX + 4, y + 4, colWidths[c] - 8, rh - 8);
@@ -409,10 +412,11 @@ namespace PasscodeGen
                 el.Bounds = new RectangleF(el.X, el.Y, el.Width, size.Height); // Update bounds
                 if (measureOnly) return;
 
-                StringFormat sf = new StringFormat { Alignment = el.Alignment };
+                using StringFormat sf = new StringFormat { Alignment = el.Alignment };
 
-                // Bold the key part for the "Options" (optElem)
-                if (el == optElem && el.Text.Contains(":")) 
+                // Bold the key part for the "Options" (optElem); the two parts sit side by side only
+                // when left aligned, so a centred or right-aligned line is drawn whole.
+                if (el == optElem && el.Text.Contains(":") && el.Alignment == StringAlignment.Near) 
                 {
                     int colonIdx = el.Text.IndexOf(':');
                     string keyPart = el.Text.Substring(0, colonIdx + 1);
@@ -728,7 +732,11 @@ namespace PasscodeGen
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        try { previewForm.Invoke((MethodInvoker)delegate { MessageBox.Show(previewForm, "Printing failed: " + UserErrorMessages.Friendly(ex), "Print Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }); }
+                        catch { }
+                    }
                     finally
                     {
                         if (previewForm != null && !previewForm.IsDisposed && previewForm.IsHandleCreated)
@@ -784,9 +792,8 @@ namespace PasscodeGen
                 pages.Clear();
 
                 currentPageIndex = 0;
-                // With an empty table this loop never runs, so the preview shows no pages, while
-                // printing produces one page.
-                while (currentPageIndex < tableRows.Count)
+                // An empty table still gets its one page with the title block, as printing does.
+                while (currentPageIndex < tableRows.Count || pages.Count == 0)
                 {
                     int bw = Math.Max(1, (int)Math.Round(PAGE_WIDTH * zoom));
                     int bh = Math.Max(1, (int)Math.Round(PAGE_HEIGHT * zoom));
@@ -1009,9 +1016,9 @@ namespace PasscodeGen
             comboFontName = new ToolStripComboBox { Width = 120 };
             comboFontName.Items.AddRange(new object[] { "Segoe UI", "Arial", "Times New Roman", "Courier New", "Verdana", "Tahoma", "Calibri" });
             comboFontName.Text = "Segoe UI";
-            // Every font change, including those caused by SyncToolbar setting the combo text,
-            // calls SaveState and so adds an undo entry.
-            comboFontName.SelectedIndexChanged += (s, e) => SetFontFamily(comboFontName.Text);
+            // Every font change calls SaveState and so adds an undo entry; SyncToolbar setting the
+            // combo text to the selection's font is no change.
+            comboFontName.SelectedIndexChanged += (s, e) => { if (!isSyncingToolbar) SetFontFamily(comboFontName.Text); };
             toolbar.Items.Add(comboFontName);
 
             // Font size
@@ -1019,9 +1026,9 @@ namespace PasscodeGen
             comboFontSize.Items.AddRange(new object[] { "8", "9", "10", "11", "12", "14", "16", "18", "20", "24", "28", "32" });
             comboFontSize.Text = "10";
             // TextChanged fires for each keystroke and for SyncToolbar updates. Each parsed value
-            // adds an undo entry, and text that does not parse is ignored.
+            // typed adds an undo entry, and text that does not parse is ignored.
             comboFontSize.TextChanged += (s, e) => {
-                if (float.TryParse(comboFontSize.Text, out float size)) SetFontSize(size);
+                if (!isSyncingToolbar && float.TryParse(comboFontSize.Text, out float size)) SetFontSize(size);
             };
             toolbar.Items.Add(comboFontSize);
             toolbar.Items.Add(new ToolStripSeparator());
@@ -1129,9 +1136,9 @@ namespace PasscodeGen
             if (e.Button == MouseButtons.Right)
             {
                 CheckTableInteraction(hitX, hitY);
-                // The context menu opens only for a TableRow selection. CheckTableInteraction sets
-                // TableCell for body clicks and does not set TableRow anywhere in the code shown
-                // here.
+                // A right-click on a row's cell selects that row, keeping the cell for Format
+                // Cell, and opens the context menu.
+                if (currentSelection == SelectionType.TableCell) SelectElement(SelectionType.TableRow, selectedRowIndex, selectedColumnIndex);
                 if (currentSelection == SelectionType.TableRow) { tableContextMenu.Show(documentCanvas, e.Location); return; }
             }
 
@@ -1223,10 +1230,15 @@ namespace PasscodeGen
             }
         }
 
+        // True while SyncToolbar shows the selection's font, which is not an edit.
+        private bool isSyncingToolbar;
+
         private void SyncToolbar(string font, float size, FontStyle style)
         {
+            isSyncingToolbar = true;
             comboFontName.Text = font;
             comboFontSize.Text = size.ToString();
+            isSyncingToolbar = false;
             btnBold.Checked = style.HasFlag(FontStyle.Bold);
             btnItalic.Checked = style.HasFlag(FontStyle.Italic);
             btnUnderline.Checked = style.HasFlag(FontStyle.Underline);
@@ -1362,12 +1374,12 @@ namespace PasscodeGen
                 if (colIndex == 0) { txt.ReadOnly = true; txt.BackColor = Color.LightGray; }
 
                 Button btnColor = new Button { Text = "Color", Location = new Point(20, 160), Size = new Size(80, 30) };
+                // The colour picked is given to the cell only on OK, after SaveState, so Cancel
+                // drops it and undo removes it.
+                Color pickedColor = cell.ForeColor;
                 btnColor.Click += (s,e) => {
-                    using (ColorDialog cd = new ColorDialog { Color = cell.ForeColor }) {
-                        // The colour is changed on the live cell straight away, even if the dialog
-                        // is later cancelled. It happens before SaveState, so undo does not remove
-                        // it.
-                        if (cd.ShowDialog() == DialogResult.OK) cell.ForeColor = cd.Color;
+                    using (ColorDialog cd = new ColorDialog { Color = pickedColor }) {
+                        if (cd.ShowDialog() == DialogResult.OK) pickedColor = cd.Color;
                     }
                 };
 
@@ -1386,6 +1398,7 @@ namespace PasscodeGen
                 {
                     SaveState();
                     cell.Text = txt.Text;
+                    cell.ForeColor = pickedColor;
                     cell.Alignment = (StringAlignment)alignBox.SelectedIndex;
                     // Setting the height to zero drops any height the user dragged, so the row
                     // goes back to automatic sizing.

@@ -104,12 +104,12 @@ namespace PasscodeGen.Services
                     string path = Path.Combine(folder, "images", "icon.png");
                     if (File.Exists(path))
                     {
-                        // The stream is closed after loading. GDI+ images built from a stream
-                        // generally expect that stream to stay open for as long as the image is
-                        // used.
+                        // The stream is closed after loading, so a copy is returned: an image read
+                        // from a stream needs that stream for as long as it is used.
                         using (FileStream s = new FileStream(path, FileMode.Open, FileAccess.Read))
+                        using (Image loaded = Image.FromStream(s))
                         {
-                            return Image.FromStream(s);
+                            return new Bitmap(loaded);
                         }
                     }
                 }
@@ -905,15 +905,15 @@ namespace PasscodeGen.Services
                 }
 
                 // A KeepWithNext atom claims its own height plus every following atom up to and
-                // including the first one without KeepWithNext. A heading therefore takes at least
-                // one line of what follows it onto the same page.
+                // including the first one without KeepWithNext that is not padding. A heading
+                // therefore takes at least one line of what follows it onto the same page.
                 float needed = atom.Height;
                 if (atom.KeepWithNext)
                 {
                     for (int j = i + 1; j < atoms.Count; j++)
                     {
                         needed += atoms[j].Height;
-                        if (!atoms[j].KeepWithNext) break;
+                        if (!atoms[j].KeepWithNext && !atoms[j].IsPadding) break;
                     }
                 }
 

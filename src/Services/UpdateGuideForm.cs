@@ -129,7 +129,10 @@ namespace PasscodeGen.Services
                         : html.Substring(contentStart, close - contentStart);
 
                     GuideBlock block = BuildBlock(name, m.Groups[3].Value, inner);
-                    if (block != null) blocks.Add(block);
+                    // A div of no known kind wraps blocks of its own, which are parsed in place
+                    // rather than flattened into its paragraph.
+                    if (name == "div" && block is ParagraphBlock { Style: ParagraphStyle.Body }) blocks.AddRange(ParseBlocks(inner));
+                    else if (block != null) blocks.Add(block);
 
                     // Continues after the '>' of the close tag so that the close is not read again
                     // as loose text.
@@ -223,7 +226,7 @@ namespace PasscodeGen.Services
                     if (cls.IndexOf("warning-box", StringComparison.OrdinalIgnoreCase) >= 0)
                         return BuildCallout(CalloutKind.Warning, inner);
 
-                    // Unknown div: keep its text as a paragraph
+                    // Unknown div: its text as a paragraph, which ParseBlocks parses again as blocks
                     var plain = new ParagraphBlock();
                     plain.Runs.AddRange(ParseRuns(inner));
                     return plain.Runs.Count > 0 ? (GuideBlock)plain : null;
