@@ -122,5 +122,35 @@ namespace PasscodeGen.Tests
                 Assert.True(Ui.WaitFor(() => meter.Value == 1 && Ui.Field<Label>(tuner, "tunerSwrLabel").Text == "SWR: 1.1"));
             }, matchC << 8 | (matchL < 64 ? matchL + 8 : matchL - 8));
         }
+
+        [Fact]
+        public void KnobStepsStayInsideTheRange()
+        {
+            Ui.Run(() =>
+            {
+                using (var knob = new RotaryTunerControl { Minimum = 0, Maximum = 128, Step = 5 })
+                {
+                    knob.Value = 128;
+                    Assert.Equal(125, knob.Value);
+                }
+            });
+        }
+
+        [Fact]
+        public void MeterSentToTheSegmentItIsPassingStopsThere()
+        {
+            Ui.Run(() =>
+            {
+                using (var meter = new SwrMeterControl())
+                {
+                    meter.Value = 15;
+                    do Ui.Call(meter, "AnimTimer_Tick", null, EventArgs.Empty); while (meter.Value < 5);
+                    int passing = meter.Value;
+                    meter.Value = passing;
+                    for (int i = 0; i < 60; i++) Ui.Call(meter, "AnimTimer_Tick", null, EventArgs.Empty);
+                    Assert.Equal(passing, meter.Value);
+                }
+            });
+        }
     }
 }

@@ -121,35 +121,76 @@ namespace PasscodeGen.Tests
             });
         }
 
-        [Fact]
-        public void RowsComeFromTheSettingsFileInTheWorkingDirectory()
+        /// <summary>
+        /// Runs body with the working directory set to a new folder whose configs/settings.txt
+        /// holds lines; body gets that file's path.
+        /// </summary>
+        internal static void WithSettingsFile(string[] lines, Action<string> body)
         {
             string folder = Path.Combine(Path.GetTempPath(), "settings-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(folder, "configs"));
-            File.WriteAllLines(Path.Combine(folder, "configs", "settings.txt"), new[]
-            {
-                "1\tSerial Number\t\t\t", "2\tuP Serial Number\t\t\t", "3\tFW Version\t\t\t",
-                "21\t210U\t210U voltage tripler calibration in menu 80\t13\t"
-            });
+            string file = Path.Combine(folder, "configs", "settings.txt");
+            File.WriteAllLines(file, lines);
             string previous = Directory.GetCurrentDirectory();
             try
             {
                 Directory.SetCurrentDirectory(folder);
-                Ui.Run(() =>
-                {
-                    using (var dialog = new SettingsDialog())
-                    {
-                        var names = Ui.Field<DataGridView>(dialog, "settingsGrid").Rows.Cast<DataGridViewRow>()
-                            .Select(r => (string)r.Cells[1].Value);
-                        Assert.Equal(new[] { "Serial Number", "uP Serial Number", "FW Version", "210U" }, names);
-                    }
-                });
+                body(file);
             }
             finally
             {
                 Directory.SetCurrentDirectory(previous);
                 Directory.Delete(folder, true);
             }
+        }
+
+        [Fact]
+        public void RowsComeFromTheSettingsFileInTheWorkingDirectory()
+        {
+            WithSettingsFile(new[]
+            {
+                "1\tSerial Number\t\t\t", "2\tuP Serial Number\t\t\t", "3\tFW Version\t\t\t",
+                "21\t210U\t210U voltage tripler calibration in menu 80\t13\t"
+            }, file => Ui.Run(() =>
+            {
+                using (var dialog = new SettingsDialog())
+                {
+                    var names = Ui.Field<DataGridView>(dialog, "settingsGrid").Rows.Cast<DataGridViewRow>()
+                        .Select(r => (string)r.Cells[1].Value);
+                    Assert.Equal(new[] { "Serial Number", "uP Serial Number", "FW Version", "210U" }, names);
+
+                    // A workspace that carries no device info leaves the device rows alone.
+                    dialog.LoadFromWorkspace(new WorkspaceDataModel { DeviceInfo = null });
+                }
+            }));
+        }
+
+        [Fact]
+        public void RemovedRowsLeaveTheSettingsFileAndFailedSavesAreReported()
+        {
+            WithSettingsFile(new[] { "ID\tParameter\tDescription\tInitial value\tNew value", "4\tContrast\tLCD contrast in menu 4\t5\t", "21\t210U\tin menu 80\t13\t" }, file =>
+            {
+                var model = new SettingsDataModel();
+                model.RemoveParameter("21");
+                Assert.DoesNotContain(File.ReadAllLines(file), line => line.StartsWith("21\t"));
+                Assert.Contains(File.ReadAllLines(file), line => line.StartsWith("4\t"));
+
+                // With the configs folder gone, nothing can be written, and Add says so.
+                Directory.Delete(Path.GetDirectoryName(file), true);
+                Assert.ThrowsAny<IOException>(() => model.AddParameter(new SettingsDataModel.Parameter { Id = "30", Name = "X", Description = "in menu 30", InitialValue = "1" }));
+            });
+        }
+
+        [Fact]
+        public void ReadOnTheUiThreadGetsTheRadiosValue()
+        {
+            WithDialog((dialog, manager) =>
+            {
+                // Shown, so that the reply handler hands its update to this thread.
+                dialog.Show();
+                manager.SetNumericMenuValue(4, 7, 2);
+                Assert.Equal(7, (int)Ui.Call(dialog, "ReadParameterValue", "004"));
+            });
         }
     }
 }

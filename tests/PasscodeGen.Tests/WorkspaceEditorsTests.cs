@@ -52,6 +52,71 @@ namespace PasscodeGen.Tests
         }
 
         [Fact]
+        public void TabFileWithAQuoteInAValueLoadsEverySection()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                var data = Bands("1810");
+                data.DeviceInfo.SerialNumber = "SN \"7";
+                var files = new WorkspaceFileManager();
+                files.SaveToFileAsync(data, file).GetAwaiter().GetResult();
+                var loaded = files.LoadFromFileAsync(file).GetAwaiter().GetResult();
+                Assert.Equal("SN \"7", loaded.DeviceInfo.SerialNumber);
+                Assert.Equal("1810", loaded.BandLimits[0].LowLimit);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void DirtyWorkspaceWithNoFileAsksBeforeClosing()
+        {
+            Ui.Run(() =>
+            {
+                using (var form = new Form1())
+                using (Ui.AnswerDialogs(open => { if (!(open is Form1)) open.DialogResult = DialogResult.Cancel; }))
+                {
+                    form.Show();
+                    form.currentWorkspaceData = Bands("1810");
+                    Ui.Call(form, "Bands_Click", null, EventArgs.Empty);
+                    Type(Ui.Field<DataGridView>(Application.OpenForms.OfType<BandSettingsForm>().Single(f => f.Owner == form), "bandsGrid"), 0, 1, "1820");
+
+                    // Yes to saving opens Save As; cancelling that keeps the window open.
+                    form.Close();
+                    Assert.False(form.IsDisposed);
+                    Assert.True(form.Visible);
+                }
+            });
+        }
+
+        [Fact]
+        public void FirstTimeRadioIsShownInOpenEditors()
+        {
+            Ui.Run(() =>
+            {
+                string serial = "UPNEW" + Guid.NewGuid().ToString("N").Substring(0, 6);
+                using (var radio = new SimulatedRadio(serial))
+                using (var form = new Form1())
+                {
+                    form.Show();
+                    form.currentWorkspaceData = Bands("1810");
+                    Ui.Call(form, "Bands_Click", null, EventArgs.Empty);
+                    var bands = Application.OpenForms.OfType<BandSettingsForm>().Single(f => f.Owner == form);
+                    radio.Connect(form.comPortTab.ComPortManager);
+                    Assert.True(Ui.WaitFor(() => form.currentWorkspaceData.DeviceInfo.UpSerialNumber == serial));
+
+                    var shown = new WorkspaceDataModel();
+                    bands.SyncToWorkspace(shown);
+                    Assert.Equal("", shown.BandLimits[0].LowLimit);
+                    form.comPortTab.ComPortManager.Disconnect();
+                }
+            });
+        }
+
+        [Fact]
         public void CellsTypedInTheEditorsReachTheWorkspace()
         {
             Ui.Run(() =>
@@ -142,6 +207,25 @@ namespace PasscodeGen.Tests
         }
 
         [Fact]
+        public void WriteCutShortByACloseLeavesTheRestUnsent()
+        {
+            WithMemoryChannels((form, memory) =>
+            {
+                var grid = Ui.Field<DataGridView>(memory, "memoryGrid");
+                grid.Rows[4].Cells["RxFrequency"].Value = "10.136.000";
+                grid.Rows[5].Cells["RxFrequency"].Value = "7.030.000";
+                Ui.WaitFor(() => false, 200);
+
+                // The write is under way when a close cancels it, as the close prompt does.
+                Ui.Call(memory, "BtnWrite_Click", null, EventArgs.Empty);
+                Ui.Field<System.Threading.CancellationTokenSource>(memory, "cancellationTokenSource").Cancel();
+                Assert.True(Ui.WaitFor(() => Ui.Field<Button>(memory, "btnWrite").Enabled));
+                var channel5 = Ui.Field<System.Collections.Generic.List<MemoryCellsForm.MemoryCellData>>(memory, "memoryDataList").Single(c => c.Number == "5");
+                Assert.True((bool)Ui.Call(memory, "HasMemoryCellChanged", channel5));
+            });
+        }
+
+        [Fact]
         public void CwMemoryShowsFourBlankRowsForAnEmptyWorkspace()
         {
             Ui.Run(() =>
@@ -172,11 +256,13 @@ namespace PasscodeGen.Tests
         {
             Ui.Run(() =>
             {
-                using (var window = new Form { ClientSize = new Size(700, 300) })
+                using (var window = new Form { ClientSize = new Size(700, 900) })
                 {
                     var tab = new ComPortTab { Dock = DockStyle.Fill };
                     window.Controls.Add(tab);
                     window.Show();
+                    // Made short after it was tall, as a restored window is.
+                    window.ClientSize = new Size(700, 300);
 
                     var bar = Ui.Field<ModernVScrollBar>(tab, "vScrollBar");
                     Assert.True(bar.Visible);

@@ -373,8 +373,7 @@ namespace PasscodeGen.Forms.BandSettings
                 string highShort = highValue.ToUpper() == "OFF" ? "OFF" : new string(highValue.Where(c => char.IsDigit(c)).ToArray());
                 
                 // Validate low limit - must be 1000-99999
-                // A value with no digits, such as the "..." shown while reading, is no limit.
-                if (lowShort != "OFF")
+                if (lowShort != "OFF" && !string.IsNullOrEmpty(lowShort))
                 {
                     if (!int.TryParse(lowShort, out int lowFreq) || lowFreq < 1000 || lowFreq > 99999)
                     {
@@ -385,7 +384,7 @@ namespace PasscodeGen.Forms.BandSettings
                 }
                 
                 // Validate high limit - must be 1000-99999
-                if (highShort != "OFF")
+                if (highShort != "OFF" && !string.IsNullOrEmpty(highShort))
                 {
                     if (!int.TryParse(highShort, out int highFreq) || highFreq < 1000 || highFreq > 99999)
                     {
