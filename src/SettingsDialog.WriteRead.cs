@@ -528,8 +528,8 @@ namespace PasscodeGen
 
         /// <summary>
         /// Sends only the non-empty values that differ from their baseline, on a worker thread. A
-        /// successful send moves that row's baseline to the sent value, back on the UI thread. Returns the number of
-        /// values sent; 0 when not connected.
+        /// successful send moves that row's baseline to the sent value, back on the UI thread.
+        /// Returns the number of values sent; 0 when not connected.
         /// </summary>
         private async Task<int> SendChangedParametersToRadioAsync()
         {
